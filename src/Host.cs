@@ -6,10 +6,8 @@ using SCHEMA.Commons.Logging;
 using SCHEMA.Commons.Configuration;
 using SCHEMA.ST4.Server.Host;
 using SCHEMA.ST4.Index.Server;
-using SCHEMA.ST4.Index.RemoteInterfaces;
 using SCHEMA.ST4.Index.Core.Client;
 using SCHEMA.ST4.Index.Core.ProjectExceptions;
-using SCHEMA.ST4.Server.NetMessages;
 using Siemens.Automation.ST4.Commons.Logging;
 
 namespace SCHEMA.ST4.Index.Core

@@ -7,10 +7,6 @@ using ProjectExceptions = SCHEMA.ST4.Index.Core.ProjectExceptions;
 
 namespace SCHEMA.ST4.Index.Core
 {
-  /// <summary>
-  /// DescdSink delegate
-  /// </summary>
-  public delegate void NodeDescriptionDeleted(long id);
 
 	/// <summary>
 	/// NodeCoder impolementeted cache for NodeDescripsions

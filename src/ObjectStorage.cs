@@ -7,10 +7,8 @@ using SCHEMA.Commons.Logging;
 using SCHEMA.ST4.Core;
 using SCHEMA.ST4.Core.Data;
 using SCHEMA.ST4.Core.Exceptions;
-using SCHEMA.ST4.Core.Select;
 using SCHEMA.ST4.Core.Security;
 using SCHEMA.ST4.Index.Core.Items;
-using SCHEMA.ST4.Index.Core.Select;
 using SCHEMA.ST4.Server.Host;
 
 namespace SCHEMA.ST4.Index.Core

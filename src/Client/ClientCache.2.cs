@@ -7,7 +7,7 @@ using System.Security.Permissions;
 using SCHEMA.Commons.Logging;
 using SCHEMA.ST4.Core;
 using SCHEMA.ST4.Core.Views;
-using SCHEMA.ST4.Core.StObject;
+using static SCHEMA.ST4.Core.StObject;
 using SCHEMA.ST4.Core.Client;
 
 

@@ -2,7 +2,7 @@ using System;
 
 using SCHEMA.ST4.Core;
 using SCHEMA.ST4.Core.Client;
-using SCHEMA.ST4.Core.StObject;
+using static SCHEMA.ST4.Core.StObject;
 
 namespace SCHEMA.ST4.Index.Core.Client {
   public partial class ClientCache : IObjectCache

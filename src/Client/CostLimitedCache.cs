@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using SCHEMA.ST4.Core.StObject;
+using static SCHEMA.ST4.Core.StObject;
 
 namespace SCHEMA.ST4.Index.Core.Client {
 	/// <summary>

@@ -2,8 +2,7 @@ using System;
 using SCHEMA.ST4.Index.Core.ProjectExceptions;
 
 using SCHEMA.ST4.Core;
-using SCHEMA.ST4.Core.StObject;
-using SCHEMA.ST4.Core.StType;
+using static SCHEMA.ST4.Core.StObject;
 
 namespace SCHEMA.ST4.Index.Core.Client {
 

@@ -518,7 +518,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 				
 				// Marks the node as created in the processor, so later dataValue relations can
 				// find it in NodeDescriptors.
-				this.ST4Client.Processor.ChangeObject(new Id(this.lastNodeId), StChangeKinds.Created);
+				this.ST4Client.Processor.ChangeObject(new Id(this.lastNodeId), (int)StChangeKinds.Created);
 			}
 			catch(Exception exc)
 			{

@@ -143,7 +143,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			long source,
 			long target)
 		{
-			XmlWriter.WriteStartElement("link");
+			XmlWriter.WriteStartElement("addLink");
 			XmlWriter.WriteAttributeString("id", id.ToString());
 			XmlWriter.WriteAttributeString("linkClass", linkClass.ToString());
 			XmlWriter.WriteAttributeString("source", source.ToString());
@@ -430,8 +430,10 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			{
 				byte[] buffer = new byte[BufferSize];
 				long read = 0;
+				XmlWriter.WriteStartElement("data");
 				while((read = value.Read(buffer, 0, BufferSize)) > 0)
 					XmlWriter.WriteBase64(buffer, 0, (int)read);
+				XmlWriter.WriteEndElement();
 				newLine();
 			}
 
