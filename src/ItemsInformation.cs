@@ -590,8 +590,9 @@ namespace SCHEMA.ST4.Index.Core {
         IndexCoreAssertion ex = new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0050);
         Logger.Log(this.GetType(), ex);
       }
-      // Deleted values, and values whose owner is not a DataStorage, get no table and return null.
-      if (!dataValue.IsDeleted) {
+      // Deleted values, values of classes the filters keep out, and values whose owner is not a
+      // DataStorage get no table and return null.
+      if (!dataValue.IsDeleted && IsToSaveDataValue(dataValue)) {
         DataStorage ds = dataValue.Owner as DataStorage;
         if (ds == null) {
           SCHEMA.Commons.Logging.Log.Debug("DataValue Id {0} DataClass {1} has not DataStorage as owner", dataValue.Id.GetValue(), dataValue.Class.Name);

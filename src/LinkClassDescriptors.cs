@@ -60,7 +60,7 @@ namespace SCHEMA.ST4.Index.Core
 		/// <summary>
 		/// Returns the existing code for a known id. Otherwise it issues the next code, so the
 		/// first new class is coded from 1, and reports it through storeLinkClass. Codes come from
-		/// the counter, so descriptors loaded by the other Add do not advance it.
+		/// the counter, which descriptors loaded by the other Add advance past their codes.
 		/// </summary>
 		public string Add(long  id,string linkName)
 		{	
@@ -92,6 +92,7 @@ namespace SCHEMA.ST4.Index.Core
 			{
 				LinkClassDescriptor lcd=new LinkClassDescriptor(id,linkDescription,linkName);
 				collection.Add(id,lcd);
+				count=Math.Max(count,StringToInt(linkDescription));
 			}
 		}
 		#endregion

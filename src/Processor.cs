@@ -892,7 +892,7 @@ namespace SCHEMA.ST4.Index.Core
         private void checkContentReUse(DataValue dataValue)
         {
             Items.IDataItem defaultDataValue = information.DefaultItem;
-            if (defaultDataValue != null)
+            if (defaultDataValue != null && information.IsToSaveDataValue(dataValue))
             {
                 Ids usedByNode = defaultDataValue.LoadNodes(dataValue.Id.GetValue());
                 if (usedByNode == null) usedByNode = new Ids();
