@@ -185,8 +185,8 @@ namespace SCHEMA.ST4.Index.Core
 
 				if(element != null)
 				{
-					// Accessing a cache element forces a pushdown
-					if(element.Next != null)
+					// Accessing a cache element forces a pushdown; the first element stays linked as it is
+					if(element.Next != null && element.Id != first.Id)
 						element.Next.Previous = element.Previous;
 					else if(element.Previous != null)
 						last = element.Previous;

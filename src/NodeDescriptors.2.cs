@@ -50,11 +50,10 @@ namespace SCHEMA.ST4.Index.Core
 				throw exception;
 			}
 			
-			// Tracks the largest root code already loaded. NextRoot returns that value and then
-			// increments it, so the first call after loading root 5 returns 5, the same number as
-			// the loaded root.
-			if(descriptor.IsRootNode && StringToInt(descriptor.Description)>rootNodesCount)
-				rootNodesCount=StringToInt(descriptor.Description);
+			// Tracks the largest root code already loaded. NextRoot returns the number after it,
+			// so the first call after loading root 5 returns 6.
+			if(descriptor.IsRootNode && StringToInt(descriptor.Description)>=rootNodesCount)
+				rootNodesCount=StringToInt(descriptor.Description)+1;
 
 			// throws exception if Id already exists
 			try

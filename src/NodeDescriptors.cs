@@ -74,9 +74,9 @@ namespace SCHEMA.ST4.Index.Core
       }
 
       // A root descriptor's description is decoded as a node code, and the highest value seen
-      // moves the counter for new root codes; NextRoot then hands out that value first.
-      if (descriptor.IsRootNode && StringToInt(descriptor.Description) > rootNodesCount)
-        rootNodesCount = StringToInt(descriptor.Description);
+      // moves the counter for new root codes; NextRoot then hands out the value after it.
+      if (descriptor.IsRootNode && StringToInt(descriptor.Description) >= rootNodesCount)
+        rootNodesCount = StringToInt(descriptor.Description) + 1;
       // A failing Add is logged as an ambiguous id and swallowed, so the descriptor already cached
       // stays.
       try

@@ -207,16 +207,22 @@ namespace SCHEMA.ST4.Index.Tests
         [Fact]
         public void Id2ObjectHashtableKeepsEveryEntryWhileGrowing()
         {
+            var random = new Random(17);
+            var ids = new HashSet<long>();
+            while (ids.Count < 2000)
+                ids.Add(random.Next(1, int.MaxValue));
+            long[] all = ids.ToArray();
             var table = new Id2ObjectHashtable(3);
-            for (long id = 1; id <= 2000; id++)
-                table.Add(id * 7919, id);
-            for (long id = 2; id <= 2000; id += 2)
-                table.Remove(new Id(id * 7919));
+            foreach (long id in all)
+                table.Add(id, id);
+            for (int i = 0; i < all.Length; i += 2)
+                table.Remove(new Id(all[i]));
 
             Assert.Equal(1000, table.Count);
-            for (long id = 1; id <= 2000; id++)
-                Assert.Equal(id % 2 == 1 ? (object)id : null, table.Get(id * 7919));
-            Assert.Equal(1000, table.Values.Cast<object>().Count());
+            for (int i = 0; i < all.Length; i++)
+                Assert.Equal(i % 2 == 1 ? (object)all[i] : null, table.Get(all[i]));
+            Assert.Equal(all.Where((id, i) => i % 2 == 1).Cast<object>().OrderBy(v => v),
+                table.Values.Cast<object>().OrderBy(v => v));
         }
 
         [Fact]
