@@ -68,7 +68,8 @@ namespace SCHEMA.ST4.Index.Core
 				if(o is Id)
 				{
 					// We remove a Node in a one Node DataValue combination
-					collection.Remove(dataValueId);
+					if(nodeId.Equals(o))
+						collection.Remove(dataValueId);
 				}
 				else
 				{

@@ -316,5 +316,39 @@ namespace SCHEMA.ST4.Index.Tests
             Assert.Equal("e", queue.Dequeue());
             Assert.Null(queue.Dequeue());
         }
+
+        public static void CombineNodesOfOneDataValue()
+        {
+            SCHEMA.ST4.Index.Core.Client.Client client = SCHEMA.ST4.Index.Core.Client.Client.CreateInstance(Scenario.Information);
+            DataValue value = (DataValue)ObjectStore.GetObjectById(new Id(322));
+            DataValueNodesCombination combination = new DataValueNodesCombination(5);
+            Id first = new Id(102), second = new Id(103), other = new Id(101);
+            combination.Add(first, value.Id);
+            combination.Remove(other, value.Id);
+            Scenario.Set("keptByOther", combination.Exists(first, value));
+            combination.Add(second, value.Id);
+            combination.Add(second, value.Id);
+            Scenario.Set("both", string.Join(",", combination[value].Cast<Id>().Select(id => id.GetValue())));
+            combination.Remove(first, value.Id);
+            Scenario.Set("left", string.Join(",", combination[value].Cast<Id>().Select(id => id.GetValue())));
+            Scenario.Set("firstGone", !combination.Exists(first, value) && combination.Exists(second, value));
+            combination.Remove(value.Id);
+            Scenario.Set("none", combination[value] == null);
+            client.Dispose();
+        }
+
+        [Fact]
+        public void DataValueNodesCombinationTracksTheNodesOfADataValue()
+        {
+            using (Scenario scenario = new Scenario(DatabaseTests.Classes + DatabaseTests.Version1))
+            {
+                Dictionary<string, object> result = scenario.Run(CombineNodesOfOneDataValue);
+                Assert.True((bool)result["keptByOther"]);
+                Assert.Equal("102,103", result["both"]);
+                Assert.Equal("103", result["left"]);
+                Assert.True((bool)result["firstGone"]);
+                Assert.True((bool)result["none"]);
+            }
+        }
     }
 }

@@ -97,6 +97,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 		/// </summary>
 		public void Process(string path)
 		{
+			lastNodeId = lastDataValue = lastLink = -1; isInDataValue = false; lastItem = null;
 			using(Stream stream = File.OpenRead(path))
 			{
 				XmlTextReader reader = null;
@@ -304,7 +305,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			// caller's main loop resumes after this element and never sees its data child. If the
 			// item is not saved, the data child stays unread and the main loop meets it as a data
 			// element, which it only logs.
-			while(reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Name == ValuePrimitive))
+			while(!(reader.NodeType == XmlNodeType.EndElement && reader.Name == ValuePrimitive) && reader.Read())
 			{
 				if(reader.NodeType == XmlNodeType.Element && reader.Name == Data && !reader.IsEmptyElement)
 				{
