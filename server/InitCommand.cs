@@ -26,8 +26,8 @@ namespace SCHEMA.ST4.Index
 				client.Processor.InitLauf = true;
 				client.Start();
 				client.BuildNewTree(writer);
-				client.Processor.insertInDb();
 				client.Processor.LastIndexedVerson = information.MaxVersion;
+				client.Processor.insertInDb();
 				success = true;
 			}
 			finally

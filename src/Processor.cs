@@ -218,12 +218,11 @@ namespace SCHEMA.ST4.Index.Core
         {
             try
             {
-                bool saveNodeDataValues = true;
                 try
                 {
-                    // AddNode returns true when the node was already saved; in that case the data
-                    // values on its child links are not written again.
-                    saveNodeDataValues = !AddNode(rootNode, true);
+                    // The data values on the child links are written below even when AddNode
+                    // finds the node saved already, as a root or a referenced node is.
+                    AddNode(rootNode, true);
                 }
                 catch (Exception ex)
                 {
@@ -235,7 +234,7 @@ namespace SCHEMA.ST4.Index.Core
                     {
                         try
                         {
-                            if (saveNodeDataValues) this.addDataStorageValues(link);
+                            this.addDataStorageValues(link);
                         }
                         catch (Exception ex)
                         {
