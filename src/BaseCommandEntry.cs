@@ -40,7 +40,7 @@ namespace SCHEMA.ST4.Index.Core
         /// <param name="commandDescriptionKey">The command description key.</param>
         /// <param name="ressourceName">The full name of the ressource to be used.</param>
         public BaseCommandEntry(ItemsInformation information, string fullCommandName, string commandSchortcut, string commandDescriptionKey, string ressourceName)
-            : this(information, commandSchortcut, fullCommandName)
+            : this(information, fullCommandName, commandSchortcut)
         {
             // The resource name is resolved against the assembly of the concrete subclass, not
             // this base assembly. Each command's message table must therefore ship with the
@@ -67,7 +67,7 @@ namespace SCHEMA.ST4.Index.Core
         /// <param name="fullCommandName">The full command name.</param>
         /// <param name="commandSchortcut">The command shorcut used on the IndexServer command line.</param>
         public BaseCommandEntry(ItemsInformation information, string fullCommandName, string commandSchortcut)
-            : base(fullCommandName, commandSchortcut)
+            : base(commandSchortcut, fullCommandName)
         {
             // Every constructor chain ends here, so no command can be built without an information
             // object. The assertion is logged before it is thrown, so the failure appears in the
