@@ -5,6 +5,10 @@ using System.IO;
 using Mono.Data.Sqlite;
 using SCHEMA.ST4.Index.Core;
 
+// Scenarios load and unload application domains and start server threads; one test at a time
+// keeps Mono from unloading a domain while another one is busy.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SCHEMA.ST4.Index.Tests
 {
     /// <summary>
