@@ -36,29 +36,20 @@ namespace SCHEMA.ST4.Index.Core
             if (dv != null && !information.IsToSaveDataValue(dv))
                 return;
 
+            // A history stands for its latest data value, a dictionary or selection for its data values.
+            DataValue[] nested = null;
             if (vp is HistoryValuePrimitive)
-            {
-                DataValue value = ((HistoryValuePrimitive)vp).LatestValue;
-                if (value != null && value.ValuePrimitives != null)
-                {
-                    foreach (ValuePrimitive val in value.ValuePrimitives)
-                        SaveOrUpdateValuePrimitive(val, dv, item, link, node, saveRelation);
-                }
-            }
+                nested = new DataValue[] { ((HistoryValuePrimitive)vp).LatestValue };
             else if (vp is DictionaryValuePrimitive)
-            {
-                foreach (DataValue value in ((DictionaryValuePrimitive)vp).Values)
-                {
-                    if (value != null)
-                        foreach (ValuePrimitive val in value.ValuePrimitives)
-                            SaveOrUpdateValuePrimitive(val, dv, item, link, node, saveRelation);
-                }
-            }
+                nested = ((DictionaryValuePrimitive)vp).Values;
             else if (vp is SelectionValuePrimitive)
+                nested = ((SelectionValuePrimitive)vp).SelectedItems;
+
+            if (nested != null)
             {
-                foreach (DataValue value in ((SelectionValuePrimitive)vp).SelectedItems)
+                foreach (DataValue value in nested)
                 {
-                    if (value != null)
+                    if (value != null && value.ValuePrimitives != null)
                         foreach (ValuePrimitive val in value.ValuePrimitives)
                             SaveOrUpdateValuePrimitive(val, dv, item, link, node, saveRelation);
                 }
