@@ -211,6 +211,20 @@ namespace SCHEMA.ST4.Index.Tests
         }
 
         [Fact]
+        public void ADataClassFirstSeenWhilePollingGetsTheTypeOfItsValues()
+        {
+            using (Scenario scenario = new Scenario(Classes + Version1))
+            {
+                scenario.Run(CreateAndBuild);
+                scenario.WriteRepository(Classes + Version1 + "<version number='2' time='2026-12-02T10:00:00Z' initiator='editor'>"
+                    + "<dataClass id='13' name='share' kind='Double'/><value id='340' class='13' owner='102'><double id='341'>0.25</double></value></version>");
+                scenario.Run(Poll);
+                Assert.Equal(new[] { "341|0.25" }, scenario.Query("select id, value from vp_double where id = 341"));
+                Assert.Equal(new[] { "13|share|" + (int)DataTypes.Double + "|1" }, scenario.Query("select * from dataclass where id = 13"));
+            }
+        }
+
+        [Fact]
         public void InitialBuildStoresTheValuesOfChildLinksWithTheLinkSourceNode()
         {
             string linkValues = "<version number='2' time='2026-12-02T10:00:00Z' initiator='editor'>"

@@ -140,7 +140,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     public void SaveNodeDataValue(long id, long dataClassId, string dataClassName) {
       execute("INSERT INTO datavalue (id, dataclass) VALUES (@p0, @p1) ON CONFLICT (id) DO UPDATE SET dataclass = excluded.dataclass",
         id, dataClassId);
-      recordDataClass(dataClassId, dataClassName, true);
+      recordDataClass(dataClassId, dataClassName, true, id);
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     public void SaveLinkDataValue(long nodeId, long dataValueId, long dataClassId, string dataClassName, long linkId, long linkClassId, string linkClassName) {
       execute("INSERT OR REPLACE INTO datavalue (id, dataclass, node, link, linkclass) VALUES (@p0, @p1, @p2, @p3, @p4)",
         dataValueId, dataClassId, nodeId, linkId, linkClassId);
-      recordDataClass(dataClassId, dataClassName, false);
+      recordDataClass(dataClassId, dataClassName, false, dataValueId);
     }
 
     /// <summary>
@@ -225,9 +225,14 @@ namespace SCHEMA.ST4.Index.Core.Items {
       execute("DELETE FROM dataclass WHERE id = @p0 AND datatype = @p1", id, (int)dataType);
     }
 
-    private void recordDataClass(long id, string name, bool isNodeValue) {
-      execute("INSERT OR IGNORE INTO dataclass (id, name, datatype, isnodevalue) VALUES (@p0, @p1, @p2, @p3)",
-        id, name, (int)dataType, isNodeValue ? 1 : 0);
+    // A new data class takes the type of the table that holds the value primitives related to the
+    // data value: those of a value polled in are stored before the default item saves the value.
+    private void recordDataClass(long id, string name, bool isNodeValue, long dataValueId) {
+      execute("INSERT OR IGNORE INTO dataclass (id, name, datatype, isnodevalue) VALUES (@p0, @p1, COALESCE((SELECT datatype FROM ("
+        + string.Join(" UNION ALL ", Array.ConvertAll((DataTypes[])Enum.GetValues(typeof(DataTypes)),
+            t => "SELECT " + (int)t + " AS datatype, id FROM vp_" + t.ToString().ToLowerInvariant()))
+        + ") WHERE id IN (SELECT valueprimitive FROM datavaluevp WHERE datavalue = @p4)), @p2), @p3)",
+        id, name, (int)dataType, isNodeValue ? 1 : 0, dataValueId);
     }
 
     private object column(object data) {
