@@ -17,12 +17,16 @@ namespace SCHEMA.ST4.Index.Core.Items {
     private readonly bool isDefault;
     private readonly string values;
 
+    // The data type of each stored value primitive, read from the tables of all data items.
+    private static readonly string storedTypes = string.Join(" UNION ALL ", Array.ConvertAll((DataTypes[])Enum.GetValues(typeof(DataTypes)),
+      t => "SELECT " + (int)t + " AS datatype, id FROM " + valuesTable(t)));
+
     public DataItem(ItemsFactory factory, DataTypes dataType, ITypeConvert convertor, bool isDefault)
       : base(factory, dataType.ToString()) {
       this.dataType = dataType;
       this.convertor = convertor;
       this.isDefault = isDefault;
-      values = "vp_" + dataType.ToString().ToLowerInvariant();
+      values = valuesTable(dataType);
       table(values, "id INTEGER PRIMARY KEY, modified INTEGER NOT NULL, created INTEGER NOT NULL, aspect INTEGER NOT NULL DEFAULT 0, "
         + "value " + columnType());
       if (dataType != DataTypes.Binary && dataType != DataTypes.Text && dataType != DataTypes.Xml)
@@ -229,10 +233,12 @@ namespace SCHEMA.ST4.Index.Core.Items {
     // data value: those of a value polled in are stored before the default item saves the value.
     private void recordDataClass(long id, string name, bool isNodeValue, long dataValueId) {
       execute("INSERT OR IGNORE INTO dataclass (id, name, datatype, isnodevalue) VALUES (@p0, @p1, COALESCE((SELECT datatype FROM ("
-        + string.Join(" UNION ALL ", Array.ConvertAll((DataTypes[])Enum.GetValues(typeof(DataTypes)),
-            t => "SELECT " + (int)t + " AS datatype, id FROM vp_" + t.ToString().ToLowerInvariant()))
-        + ") WHERE id IN (SELECT valueprimitive FROM datavaluevp WHERE datavalue = @p4)), @p2), @p3)",
+        + storedTypes + ") WHERE id IN (SELECT valueprimitive FROM datavaluevp WHERE datavalue = @p4)), @p2), @p3)",
         id, name, (int)dataType, isNodeValue ? 1 : 0, dataValueId);
+    }
+
+    private static string valuesTable(DataTypes type) {
+      return "vp_" + type.ToString().ToLowerInvariant();
     }
 
     private object column(object data) {
