@@ -104,6 +104,7 @@ namespace SCHEMA.ST4.Index.Core
             {
                 IndexCoreAssertion ex = new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0001);
                 Logger.Log(this.GetType(), ex);
+                throw ex;
             }
             // ResourceManager.GetString returns null when the key is absent from the table.
             // Callers that log the result then pass a null format.

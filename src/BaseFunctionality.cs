@@ -40,7 +40,7 @@ namespace SCHEMA.ST4.Index.Core
             this.start = DateTime.Now;
             // The start time is stored per instance, so one object can only time one action at a
             // time.
-            Log.Info(this.getMessageString(key + "_start"), this.start);
+            Log.Info(this.getMessageString(key + "_start", this.start));
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace SCHEMA.ST4.Index.Core
             // The duration is measured from the last startAction. Without one it spans from
             // DateTime.MinValue.
             TimeSpan duration = end - start;
-            Log.Info(this.getMessageString(key + "_end_" + (success ? "ok" : "failed")), new object[] { end, duration });
+            Log.Info(this.getMessageString(key + "_end_" + (success ? "ok" : "failed"), end, duration));
         }
 
         /// <summary>

@@ -55,11 +55,12 @@ namespace SCHEMA.ST4.Index.Core
         Logger.Log(this.GetType(), ie);
         throw ie;
       }
-      allEntrys.Enqueue(entry);
       // Hashtable.Add throws on a duplicate key, so a shortcut or full name already in use makes
-      // Add fail after the entry has been queued.
+      // Add fail; the shortcut stored before is taken back and the entry is not queued.
       if (entry.CommandShortcut != null) entries.Add(entry.CommandShortcut, entry);
-      if (entry.FullCommandName != null) entries.Add(entry.FullCommandName, entry);
+      try { if (entry.FullCommandName != null) entries.Add(entry.FullCommandName, entry); }
+      catch { if (entry.CommandShortcut != null) entries.Remove(entry.CommandShortcut); throw; }
+      allEntrys.Enqueue(entry);
     }
 
     /// <summary>

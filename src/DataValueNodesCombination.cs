@@ -47,8 +47,9 @@ namespace SCHEMA.ST4.Index.Core
 			else // more than two relation codez on this dataValue
 			{
 				Ids l = (Ids)o;
-				// Once a list exists, nodes are added without checking for duplicates.
-				l.Add(nodeId);
+				// A node already in the list is not added again.
+				if(!l.Contains(nodeId))
+					l.Add(nodeId);
 			}
 		}
 

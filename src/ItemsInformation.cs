@@ -556,9 +556,8 @@ namespace SCHEMA.ST4.Index.Core {
       foreach (IDataItem ii in this.dataTablesWithoutDefault) {
         if (ii.Convertor.BelongToThisConvertor(valuePrimitive)) return ii;
       }
-      // This line needs DefaultItem to be set. The constructor allows a configuration with no
-      // default item.
-      if (this.DefaultItem.Convertor.BelongToThisConvertor(valuePrimitive)) return this.DefaultItem;
+      // The constructor allows a configuration with no default item.
+      if (this.DefaultItem != null && this.DefaultItem.Convertor.BelongToThisConvertor(valuePrimitive)) return this.DefaultItem;
       return null;
     }
 
@@ -576,7 +575,7 @@ namespace SCHEMA.ST4.Index.Core {
       foreach (IDataItem ii in this.dataTablesWithoutDefault) {
         if(ii.Convertor.BelongToThisConvertor(id)) return ii;
       }
-      if(this.DefaultItem.Convertor.BelongToThisConvertor(id)) return this.DefaultItem;
+      if(this.DefaultItem != null && this.DefaultItem.Convertor.BelongToThisConvertor(id)) return this.DefaultItem;
       return null;
     }
 

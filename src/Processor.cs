@@ -135,7 +135,7 @@ namespace SCHEMA.ST4.Index.Core
                         throw ex;
                     }
                     end = DateTime.Now;
-                    Logging.Log.Info(GetType(), information.GetRowMessage("endoptimizeindex", item.Name, null, start));
+                    Logging.Log.Info(GetType(), information.GetRowMessage("endoptimizeindex", item.Name, null, end));
                 }
             }
         }
@@ -464,8 +464,8 @@ namespace SCHEMA.ST4.Index.Core
                 NodeDescriptor nodeDescriptor = this.descriptors[node.Id];
                 if (nodeDescriptor != null)
                 {
-                    nodeDescriptor.Description = nodeDescriptor.Description.Replace(oldNodeDescription, newNodeDescription);
-                    nodeDescriptor.LinkPathDescription = nodeDescriptor.LinkPathDescription.Replace(oldLinkDescription, newLinkDescription);
+                    nodeDescriptor.Description = newNodeDescription + nodeDescriptor.Description.Substring(oldNodeDescription.Length);
+                    nodeDescriptor.LinkPathDescription = newLinkDescription + nodeDescriptor.LinkPathDescription.Substring(oldLinkDescription.Length);
                 }
                 foreach (Link link in node.ChildrenLinks)
                 {
@@ -500,11 +500,12 @@ namespace SCHEMA.ST4.Index.Core
                             string linkClassDescription = linkClassDescriptors[link.Class.Id.GetValue()];
 
                             information.NodeItem.UpdateChildCount(link.Source.Id.GetValue(), sourceNodeDescriptor.Count);
-                            // The stored row is moved to id + 1 first, so AddLink can insert the
-                            // new row under the real id; the old row is then deleted under id + 1.
-                            this.ItemsInformation.NodeItem.UpdateLinkId(link.Id.GetValue(), link.Id.GetValue() + 1);
+                            // The stored row is moved to the negated id first, which no stored link
+                            // has, so AddLink can insert the new row under the real id; the old row
+                            // is then deleted under the negated id.
+                            this.ItemsInformation.NodeItem.UpdateLinkId(link.Id.GetValue(), -link.Id.GetValue());
                             this.ItemsInformation.NodeItem.AddLink(link.Id.GetValue(), link.Source.Id.GetValue(), link.Target.Id.GetValue(), linkNumber, linkClassDescription, true);
-                            this.ItemsInformation.NodeItem.DeleteLink(link.Id.GetValue() + 1);
+                            this.ItemsInformation.NodeItem.DeleteLink(-link.Id.GetValue());
 
                             // Change all descendants of the target
                             changeNodeDescriptorsRecursive(link.Target, nodeDescriptor.Description, sourceNodeDescriptor.Description + linkNumber, nodeDescriptor.LinkPathDescription, sourceNodeDescriptor.LinkPathDescription + linkClassDescription);
@@ -896,6 +897,7 @@ namespace SCHEMA.ST4.Index.Core
                 Ids usedByNode = defaultDataValue.LoadNodes(dataValue.Id.GetValue());
                 if (usedByNode == null) usedByNode = new Ids();
                 Ids tmpNodeIds = new Ids();
+                bool isNewInIndex = usedByNode.Count == 0;
                 foreach (DataStorage user in dataValue.Users)
                 {
                     Node node = null;
@@ -907,9 +909,10 @@ namespace SCHEMA.ST4.Index.Core
                         node = link.Source;
                     }
                     else return;
-                    // An empty list means no node uses this data value in the index yet, so its
-                    // header row is written for each user before the relations are compared.
-                    if (usedByNode.Count == 0)
+                    // An empty list at the start means no node uses this data value in the index
+                    // yet, so its header row is written for each user before the relations are
+                    // compared.
+                    if (isNewInIndex)
                     {
                         if (link == null)
                             defaultDataValue.SaveNodeDataValue(dataValue.Id.GetValue(), dataValue.Class.Id.GetValue(), dataValue.Class.Name);

@@ -178,6 +178,22 @@ namespace SCHEMA.ST4.Index.Tests
         }
 
         [Fact]
+        public void AMovedNodeKeepsTheNextLinkAndGivesItsDescendantsTheNewLinkPath()
+        {
+            string version1 = Version1.Replace("</version>", "<link id='201' class='2' source='101' target='102'/></version>");
+            using (Scenario scenario = new Scenario(Classes + version1))
+            {
+                scenario.Run(CreateAndBuild);
+                scenario.WriteRepository(Classes + version1 + "<version number='2' time='2026-12-02T10:00:00Z' initiator='editor'>"
+                    + "<link id='200' source='102'/><node id='105'/><link id='250' class='1' source='103' target='105' parent='true'/></version>");
+                scenario.Run(Poll);
+                Assert.Equal(new[] { "101|AAAACAAACAAA|BAAABAAA", "103|AAAACAAACAAABAAA|BAAABAAABAAA", "105|AAAACAAACAAABAAABAAA|BAAABAAABAAABAAA" },
+                    scenario.Query("select id, treeposition, linkpath from node where id in (101, 103, 105) order by id"));
+                Assert.Equal(new[] { "200|102|101", "201|101|102" }, scenario.Query("select id, source, target from link where id in (200, 201) order by id"));
+            }
+        }
+
+        [Fact]
         public void PollingRemovesADeletedNodeWithItsLinksValuesAndPrimitives()
         {
             using (Scenario scenario = new Scenario(Classes + Version1))

@@ -294,12 +294,15 @@ namespace SCHEMA.ST4.Index.Tests
         }
 
         [Fact]
-        public void IndexServerLoginAuthenticatesAnyUserAsTheIndexServerAdministrator()
+        public void IndexServerLoginAuthenticatesOnlyTheConfiguredAccountAsTheIndexServerAdministrator()
         {
             var login = new IndexServerLogin();
             login.Init(new System.Collections.Specialized.NameValueCollection());
 
-            Principal principal = login.AuthenticateUser("someone", "wrong password");
+            Assert.Null(login.AuthenticateUser("someone", "admin"));
+            Assert.Null(login.AuthenticateUser("admin", "wrong password"));
+            Assert.Null(login.AuthenticateUser("admin", ""));
+            Principal principal = login.AuthenticateUser("admin", "admin");
 
             Assert.Equal("IndexServer", principal.Name);
             Assert.Equal("IndexServer", principal.FullName);
