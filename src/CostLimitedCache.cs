@@ -395,9 +395,8 @@ namespace SCHEMA.ST4.Index.Core {
 
 	private static bool TestPrime(int x) {
 	    if ((x & 1) != 0) {
-	      // The loop stops below the integer square root, so squares of primes such as 9 or 25
-	      // pass as prime. Only CalcPrime uses this.
-	      for (int n = 3; n < (int)Math.Sqrt(x); n += 2) {
+	      // Only CalcPrime uses this.
+	      for (int n = 3; n <= (int)Math.Sqrt(x); n += 2) {
 			if (x % n == 0) return false;
 	      }
 	      return true;

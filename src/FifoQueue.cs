@@ -247,6 +247,14 @@ namespace SCHEMA.ST4.Index.Core
 			get { return enumerableObject; }
 		}
 
+		/// <summary>
+		/// Restarts the enumeration at the front of the queue; the queue itself stays as it is.
+		/// </summary>
+		void IEnumerator.Reset()
+		{
+			enumerableElement = firstElement;
+		}
+
 		#endregion
 	}
 }

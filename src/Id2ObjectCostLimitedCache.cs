@@ -94,6 +94,8 @@ namespace SCHEMA.ST4.Index.Core
 					cachele.Previous = cachele.Next = null;
 					if(last != null)
 						last.Next = null;
+					else
+						first = null;
 				}
 			
 				// New entries go to the front of the list, the most recently used end.
@@ -169,7 +171,8 @@ namespace SCHEMA.ST4.Index.Core
 
 		public IEnumerator GetEnumerator()
 		{
-			return hash.Values.GetEnumerator();
+			foreach(ListElement element in hash.Values)
+				yield return element.Obj;
 		}
 
 		/// <summary>

@@ -86,7 +86,6 @@ namespace SCHEMA.ST4.Index.Core
                         Log.Error(exp.Message);
                         exceptionOccured(exp);
                         corruptedIds.Add(id);
-                        success = false;
                     }
                     count--;
                     Log.Debug("There are " + count + " object in the queue");

@@ -22,7 +22,7 @@ namespace SCHEMA.ST4.Index.Core
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -84,7 +84,7 @@ namespace SCHEMA.ST4.Index.Core
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -100,7 +100,7 @@ namespace SCHEMA.ST4.Index.Core
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -116,7 +116,7 @@ namespace SCHEMA.ST4.Index.Core
 		{
 			get
 			{
-				return null;
+				return collection.SyncRoot;
 			}
 		}
 

@@ -43,9 +43,10 @@ namespace SCHEMA.ST4.Index.Core
         public ChangeThreadState QueueIsEmpty;
         protected void newObjectInQueue(object obj, int count)
         {
+            ProcessThreadQueueObject handler = this.iQueue;
             if (obj is Id)
-                if (this.iQueue != null)
-                    iQueue((Id)obj, count);
+                if (handler != null)
+                    handler((Id)obj, count);
         }
         private ExceptionDelegate iExceptionDelegate;
         public event ExceptionDelegate ExceptionOccured
@@ -63,8 +64,9 @@ namespace SCHEMA.ST4.Index.Core
         }
         protected void exceptionOccured(Exception ex)
         {
-            if (this.iExceptionDelegate != null)
-                iExceptionDelegate(ex);
+            ExceptionDelegate handler = this.iExceptionDelegate;
+            if (handler != null)
+                handler(ex);
         }
     }
 }

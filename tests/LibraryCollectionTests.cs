@@ -266,6 +266,34 @@ namespace SCHEMA.ST4.Index.Tests
         }
 
         [Fact]
+        public void CostLimitedCacheOfOneEntryStaysWithinItsLimitAfterRemovingTheNewest()
+        {
+            var cache = new Id2ObjectCostLimitedCache(1);
+            cache.Add(new Id(1), "one");
+            cache.Add(new Id(2), "two");
+            cache.Remove(new Id(2));
+            cache.Add(new Id(3), "three");
+            cache.Add(new Id(4), "four");
+
+            Assert.False(cache.Contains(new Id(3)));
+            Assert.Equal("four", cache.Get(new Id(4)));
+            Assert.Equal(1, cache.Count);
+        }
+
+        [Fact]
+        public void CostLimitedCacheEnumeratesTheCachedObjects()
+        {
+            var cache = new Id2ObjectCostLimitedCache(3);
+            cache.Add(new Id(1), "one");
+            cache.Add(new Id(2), "two");
+
+            var values = new List<object>();
+            foreach (object value in cache)
+                values.Add(value);
+            Assert.Equal(new object[] { "one", "two" }, values.OrderBy(v => v));
+        }
+
+        [Fact]
         public void LongHashAddsEachValueOnce()
         {
             var values = new LongHash();
@@ -315,6 +343,23 @@ namespace SCHEMA.ST4.Index.Tests
             queue.Add("e");
             Assert.Equal("e", queue.Dequeue());
             Assert.Null(queue.Dequeue());
+        }
+
+        [Fact]
+        public void FifoQueueEnumeratorResetRestartsTheWalkAndKeepsTheQueue()
+        {
+            var queue = new FifoQueue();
+            queue.Add("a");
+            queue.Add("b");
+            System.Collections.IEnumerator walk = queue.GetEnumerator();
+            walk.MoveNext();
+            walk.MoveNext();
+
+            walk.Reset();
+
+            Assert.True(walk.MoveNext());
+            Assert.Equal("a", walk.Current);
+            Assert.Equal(2, queue.Count);
         }
 
         public static void CombineNodesOfOneDataValue()
