@@ -180,5 +180,43 @@ namespace SCHEMA.ST4.Index.Tests
                 Assert.Equal(new[] { "643|642|after binary" }, scenario.Query("select v.id, r.datavalue, v.value from vp_string v join datavaluevp r on r.valueprimitive = v.id where v.id = 643"));
             }
         }
+
+        public static void ReadWrittenValues()
+        {
+            Client client = Open();
+            string script = Path.Combine((string)AppDomain.CurrentDomain.GetData("folder"), "values.xml");
+            using (ScriptWriter writer = new ScriptWriter(script))
+            {
+                writer.AddNodeDataClass(40, "subtitle", DataTypes.String);
+                writer.AddNodeDataClass(41, "caption", DataTypes.String);
+                writer.WriteStartNode(101);
+                writer.WriteStartDataValue(650, 4);
+                writer.WriteValuePrimitive(651, 2, 2, "kept", false);
+                writer.WriteValuePrimitive(652, 2, 2, "unrelated", false);
+                writer.WriteEndDataValue();
+                writer.WriteStartDataValue(654, 99);
+                writer.WriteValuePrimitive(655, 2, 2, "unknown class", false);
+                writer.WriteEndDataValue();
+                writer.WriteEndNode();
+                writer.AddNodeValue(101, 41, 2, 2, "one");
+                writer.AddNodeValue(102, 40, 2, 2, "two");
+                writer.DeleteDataValueValuePrimitiveRelation(650, 652);
+            }
+            new ScriptReader(client).Process(script);
+            client.Dispose();
+        }
+
+        [Fact]
+        public void ValuesOfAnUnknownClassAreSkippedNodeValuesKeepTheirOwnIdsAndOneValueRelationIsDeleted()
+        {
+            using (Scenario scenario = CreateScenario())
+            {
+                scenario.Run(ReadWrittenValues);
+
+                Assert.Equal(new[] { "651|650" }, scenario.Query("select valueprimitive, datavalue from datavaluevp where datavalue >= 650 or valueprimitive >= 650"));
+                Assert.Empty(scenario.Query("select id from vp_string where id = 655"));
+                Assert.Equal(new[] { "101|one", "102|two" }, scenario.Query("select n.node, v.value from vp_string v join datavaluevp r on r.valueprimitive = v.id join nodedatavalue n on n.datavalue = r.datavalue where v.id < 0 order by n.node"));
+            }
+        }
     }
 }

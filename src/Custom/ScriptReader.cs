@@ -430,6 +430,9 @@ namespace SCHEMA.ST4.Index.Core.Custom
 				// is skipped below.
 				this.lastDataValue = long.Parse(id);
 				this.isInDataValue = true;
+				// Reset first, so that a primitive under this dataValue cannot be saved into the
+				// previous dataValue's item if the class is unknown or no item matches.
+				this.lastItem = null;
 
 				long dataClassId = long.Parse(dataClass);
             
@@ -443,9 +446,6 @@ namespace SCHEMA.ST4.Index.Core.Custom
 				}
 
 				DataTypes dataType = (DataTypes)tmpItem;
-				// Reset first, so that a primitive under this dataValue cannot be saved into the
-				// previous dataValue's item if no item matches.
-				this.lastItem = null;
 
 				// The last item with a matching data type wins if several share one type.
 				foreach (IDataItem item in this.ST4Client.Processor.ItemsInformation.DataItems)
@@ -1077,7 +1077,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 				long valuePrimitiveLong = long.Parse(valuePrimitive), dataValueLong = long.Parse(dataValue);
 
 				foreach(IDataItem item in this.ST4Client.Processor.ItemsInformation.DataItems)
-					item.DeleteDvVpRelation(dataValueLong);
+					item.DeleteDvVpRelation(dataValueLong, valuePrimitiveLong);
 			}
 			catch(Exception exc)
 			{

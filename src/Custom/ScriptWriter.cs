@@ -464,10 +464,11 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			object value,
 			bool writeCData)
 		{
-			// The dataValue id comes from node and class, so DeleteNodeValue can rebuild it. For
-			// example node 12, class 5 gives -17. Different pairs can share an id, such as (12, 5)
-			// and (10, 7), and large values make Math.Abs or the sum overflow.
-			long dataValueId = -(Math.Abs(node) + Math.Abs(dataClass));
+			// The dataValue id comes from node and class, so DeleteNodeValue can rebuild it: the
+			// node fills the upper 32 bits and the class the lower ones. For example node 12,
+			// class 5 gives -51539607557. Pairs stay apart while the node is below 2^31 and the
+			// class below 2^32; larger values overflow or share bits.
+			long dataValueId = -((Math.Abs(node) << 32) | Math.Abs(dataClass));
 
 			// Each value is written as its own node, dataValue and valuePrimitive triple. The
 			// valuePrimitive reuses the dataValue id, and a null value leaves the dataValue empty.
@@ -496,7 +497,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 		{
 			// This must match the formula in addNodeValue, or the delete records point at ids that
 			// were never written.
-			long dataValueId = -(Math.Abs(node) + Math.Abs(dataClass));
+			long dataValueId = -((Math.Abs(node) << 32) | Math.Abs(dataClass));
 
 			// DataValue delete record
 			XmlWriter.WriteStartElement("deleteDataValue");

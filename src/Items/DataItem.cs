@@ -172,6 +172,13 @@ namespace SCHEMA.ST4.Index.Core.Items {
     }
 
     /// <summary>
+    /// Removes the relation between the data value and the value primitive.
+    /// </summary>
+    public void DeleteDvVpRelation(long dataValueId, long valuePrimitiveId) {
+      execute("DELETE FROM datavaluevp WHERE datavalue = @p0 AND valueprimitive = @p1", dataValueId, valuePrimitiveId);
+    }
+
+    /// <summary>
     /// Ids of the nodes related to the data value.
     /// </summary>
     public Ids LoadNodes(long dataValueId) {

@@ -113,6 +113,13 @@ namespace SCHEMA.ST4.Index.Core.Items {
     void DeleteDvVpRelation(long dataValueId);
 
     /// <summary>
+    /// This Method will delete the relation between one ValuePrimitive and a DataValue
+    /// </summary>
+    /// <param name="dataValueId">Id of the DataValue</param>
+    /// <param name="valuePrimitiveId">Id of the ValuePrimitive</param>
+    void DeleteDvVpRelation(long dataValueId, long valuePrimitiveId);
+
+    /// <summary>
     /// This Method will load the NodeIds of all Nodes related to a DataValue
     /// </summary>
     /// <param name="dataValueId">Id of the DataValue</param>
