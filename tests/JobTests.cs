@@ -147,8 +147,9 @@ namespace SCHEMA.ST4.Index.Tests
         {
             using (LogCapture log = new LogCapture())
             {
-                IndexClient client = IndexClient.CreateInstance(Scenario.Information);
+                Scenario.Set("thrown", Assert.Throws<ConfigurationException>(() => IndexClient.CreateInstance(Scenario.Information)).Key);
                 Scenario.Set("logged", log.Containing("IS0012").Length > 0);
+                IndexClient client = IndexClient.CreateInstance(section(Support));
                 Schema schema = client.ST4Session.Schema;
                 List<string> keys = new List<string>();
                 foreach (string filter in new[] { "<linkClasses denied='linkClass['/>", "<linkClasses allowed='linkClass['/>",
@@ -175,6 +176,7 @@ namespace SCHEMA.ST4.Index.Tests
             using (Scenario scenario = new Scenario(FilterClasses + FilterVersion, Support + "<linkClasses denied='linkClass['/>"))
             {
                 Dictionary<string, object> result = scenario.Run(InitWithBadExpressions);
+                Assert.Equal("IS0012", result["thrown"]);
                 Assert.Equal(true, result["logged"]);
                 Assert.Equal(new[] { "IS0012", "IS0012", "IS0018", "IS0018" }, (string[])result["keys"]);
             }
@@ -478,18 +480,17 @@ namespace SCHEMA.ST4.Index.Tests
 
         // Job 15: a wrong password
 
-        public static void PollWithWrongPassword()
+        public static void StartWithWrongPassword()
         {
             using (LogCapture log = new LogCapture())
             {
                 ItemsInformation information = Scenario.Information;
-                IndexClient client = IndexClient.CreateInstance(information);
+                Scenario.Set("thrown", Assert.Throws<ConfigurationException>(() => IndexClient.CreateInstance(information)).Key);
+                Scenario.Set("created", IndexClient.IsInitialized);
                 CommandEntries commands = new CommandEntries();
                 information.ItemsFactory.ProcessCommands(commands);
                 commands["create"].Execute(null, null);
-                client.Add(0);
                 Scenario.Set("logged", log.Containing("IS0008").Length);
-                client.Dispose();
             }
         }
 
@@ -499,7 +500,10 @@ namespace SCHEMA.ST4.Index.Tests
             string support = Scenario.Factory + Scenario.Connection.Replace("password=\"admin\"", "password=\"wrong\"") + Scenario.Polling;
             using (Scenario scenario = new Scenario(DatabaseTests.Classes + DatabaseTests.Version1, support))
             {
-                Assert.NotEqual(0, scenario.Run(PollWithWrongPassword)["logged"]);
+                Dictionary<string, object> result = scenario.Run(StartWithWrongPassword);
+                Assert.Equal("IS0008", result["thrown"]);
+                Assert.Equal(false, result["created"]);
+                Assert.NotEqual(0, result["logged"]);
                 Assert.Empty(scenario.Query("select id from node"));
                 Assert.Empty(scenario.Query("select id from version"));
             }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using SCHEMA.ST4.Core;
+using SCHEMA.ST4.Core.Server;
 using SCHEMA.ST4.Index.Core;
 using SCHEMA.ST4.Index.Core.ProjectExceptions;
 using SCHEMA.ST4.Index.Messages;
@@ -263,6 +266,60 @@ namespace SCHEMA.ST4.Index.Tests
             Assert.False(cache.Contains(new Id(2)));
             Assert.True(cache.Contains(new Id(3)));
             Assert.True(cache.Contains(new Id(4)));
+        }
+
+        private sealed class Entry : StObject.Data
+        {
+            public Entry(long id) : base(new Id(id)) { }
+        }
+
+        private static object create(string type, params object[] args)
+        {
+            return Activator.CreateInstance(typeof(Host).Assembly.GetType("SCHEMA.ST4.Index.Core.Client." + type),
+                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
+        }
+
+        private static object call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method).Invoke(target, args);
+        }
+
+        [Fact]
+        public void BucketCachesKeepOneEntryPerIdWhenAnEarlierSlotOfTheBucketWasFreed()
+        {
+            // With capacity 100 there are 16 buckets, so ids 1 and 17 share one.
+            var objects = (IObjectCollection)create("StandAloneCostLimitedCache", 100);
+            StObject.Data fresh = new Entry(17);
+            objects.Set(new Entry(1));
+            objects.Set(new Entry(17));
+            call(objects, "Remove", new Id(1));
+            objects.Set(fresh);
+            Assert.Equal(1, objects.Count);
+            Assert.Same(fresh, objects.Get(new Id(17)));
+            call(objects, "Remove", new Id(17));
+            Assert.Null(objects.Get(new Id(17)));
+
+            object values = create("CostLimitedObjectCache2", 100);
+            call(values, "Set", new Id(1), "one");
+            call(values, "Set", new Id(17), "old");
+            call(values, "Remove", new Id(1));
+            call(values, "Set", new Id(17), "new");
+            Assert.Equal(1, call(values, "get_Count"));
+            call(values, "Remove", new Id(17));
+            Assert.Null(call(values, "Get", new Id(17)));
+        }
+
+        [Fact]
+        public void GetObjectCacheEnumeratesOnlyTheObjectsAddedSinceCheckSize()
+        {
+            var cache = (IObjectCollection)create("StandAloneGetObjectCache", create("StandAloneCostLimitedCache", 100));
+            StObject.Data last = new Entry(3);
+            cache.Add(new Entry(1));
+            cache.Add(new Entry(2));
+            call(cache, "CheckSize");
+            cache.Add(last);
+            Assert.Equal(new[] { last }, cache);
+            Assert.Equal(new object[] { last }, ((IEnumerable)cache).OfType<object>());
         }
 
         [Fact]

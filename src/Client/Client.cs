@@ -181,9 +181,8 @@ namespace SCHEMA.ST4.Index.Core.Client
                     throw new ConfigurationException("IS0014");
                 }
 
-                // All steps below need a logged-on session. Any exception thrown above is caught
-                // at the end of the constructor and only logged, which leaves the client half
-                // initialised.
+                // All steps below need a logged-on session. Any exception thrown here is logged
+                // at the end of the constructor and passed on, so CreateInstance keeps no client.
                 this.schema = session.Schema;
 
                 // Worker threads of the queue are bound to the session on start and released on
@@ -207,6 +206,7 @@ namespace SCHEMA.ST4.Index.Core.Client
             catch(Exception ex)
             {
                 Log.Error(ex);
+                throw;
             }
         }
 
@@ -435,6 +435,8 @@ namespace SCHEMA.ST4.Index.Core.Client
                                 Log.Debug(this.GetType(), "Error by Init thread for custom scripts", ex);
                             }
 
+                            try
+                            {
                             foreach (SCHEMA.ST4.Index.Core.Custom.ICustomIndexing plugin in processor.ItemsInformation.CustomPlugins)
                             {
                                 before = DateTime.UtcNow.Ticks;
@@ -454,7 +456,9 @@ namespace SCHEMA.ST4.Index.Core.Client
                                 plugin.EndDifference();
                                 Log.Info("Time for Plugin in ms ( " + plugin.ToString() + " ) : " + (TimeSpan.FromTicks(DateTime.UtcNow.Ticks - before)).TotalMilliseconds);
                             }
-
+                            }
+                            finally
+                            {
                             try
                             {
                                 ST4Session.UninitThread();
@@ -462,6 +466,7 @@ namespace SCHEMA.ST4.Index.Core.Client
                             catch (Exception ex)
                             {
                                 Log.Debug(this.GetType(), "Error by UnInit thread for custom scripts", ex);
+                            }
                             }
                         }
                     }

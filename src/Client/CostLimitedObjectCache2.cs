@@ -99,10 +99,11 @@ internal class CostLimitedObjectCache2 {
 		int h = (id.GetHashCode() 
 			  & (size - 1)) << overflowArea;
 		int i,j;
+		// An entry for the id in a later slot goes first, so the first empty slot can take the value
+		// without leaving a second entry behind.
+		Remove(id);
 		for (j = h; j < (h + (1 << overflowArea));j++)	//for overflow area, do:
 		{										//first, lookup id if it already exists
-			// The first empty slot is taken before later slots are checked, so an id can be stored
-			// twice if an earlier slot of its bucket was emptied after the id was added.
 			if (table[j].Val == null) {			//id doesn't exist
 				inUse++;						//Increment number of active slots
 				table[j].Id = id;				//write id down

@@ -225,10 +225,11 @@ namespace SCHEMA.ST4.Index.Core.Client
       if (obj == null)
         Logger.Log(this.GetType(), new ProjectExceptions.IndexCoreAssertion(ProjectExceptions.IndexCoreAssertion.Keys.ICAS0017));
 			int i = (obj.Id.GetHashCode() & size - 1) << overflowArea;
+			// A copy of the id in a later slot of the bucket goes first, so the first empty slot can
+			// take the object without leaving a second copy behind.
+			Remove(obj.Id);
 			for (int n = i; n < i + (1 << overflowArea); n++) 
 			{
-				// The first empty slot wins, so a new id can go in before a slot further on that
-				// holds the same id and that became reachable after a removal.
 				if (table[n].Val == null) 
 				{
 					inUse++;

@@ -125,8 +125,7 @@ namespace SCHEMA.ST4.Index.Core.Client
     /// </returns>
     public IEnumerator GetEnumerator()
     {
-      // Enumerates all 2000 slots, including stale and null entries past count.
-      return tempCache.GetEnumerator();
+      return ((IEnumerable<StObject.Data>)this).GetEnumerator();
     }
 
     /// <summary>
@@ -148,7 +147,7 @@ namespace SCHEMA.ST4.Index.Core.Client
 
     IEnumerator<StObject.Data> IEnumerable<StObject.Data>.GetEnumerator()
     {
-      for (int i = 0; i < tempCache.Length; i++)
+      for (int i = 0; i < count; i++)
       {
         yield return tempCache[i];
       }
