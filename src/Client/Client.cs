@@ -437,36 +437,36 @@ namespace SCHEMA.ST4.Index.Core.Client
 
                             try
                             {
-                            foreach (SCHEMA.ST4.Index.Core.Custom.ICustomIndexing plugin in processor.ItemsInformation.CustomPlugins)
-                            {
-                                before = DateTime.UtcNow.Ticks;
-                                // Each plugin gets the full difference, followed by
-                                // processor.insertInDb, before EndDifference. An exception from
-                                // one plugin skips the plugins after it.
-                                plugin.StartDifference(ST4Session, processor);
-
-                                foreach (Id id in difference)
+                                foreach (SCHEMA.ST4.Index.Core.Custom.ICustomIndexing plugin in processor.ItemsInformation.CustomPlugins)
                                 {
-                                    plugin.IdChanged(id);
+                                    before = DateTime.UtcNow.Ticks;
+                                    // Each plugin gets the full difference, followed by
+                                    // processor.insertInDb, before EndDifference. An exception from
+                                    // one plugin skips the plugins after it.
+                                    plugin.StartDifference(ST4Session, processor);
+
+                                    foreach (Id id in difference)
+                                    {
+                                        plugin.IdChanged(id);
+                                    }
+
+                                    // Write records to link index
+                                    processor.insertInDb();
+
+                                    plugin.EndDifference();
+                                    Log.Info("Time for Plugin in ms ( " + plugin.ToString() + " ) : " + (TimeSpan.FromTicks(DateTime.UtcNow.Ticks - before)).TotalMilliseconds);
                                 }
-
-                                // Write records to link index
-                                processor.insertInDb();
-
-                                plugin.EndDifference();
-                                Log.Info("Time for Plugin in ms ( " + plugin.ToString() + " ) : " + (TimeSpan.FromTicks(DateTime.UtcNow.Ticks - before)).TotalMilliseconds);
-                            }
                             }
                             finally
                             {
-                            try
-                            {
-                                ST4Session.UninitThread();
-                            }
-                            catch (Exception ex)
-                            {
-                                Log.Debug(this.GetType(), "Error by UnInit thread for custom scripts", ex);
-                            }
+                                try
+                                {
+                                    ST4Session.UninitThread();
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log.Debug(this.GetType(), "Error by UnInit thread for custom scripts", ex);
+                                }
                             }
                         }
                     }

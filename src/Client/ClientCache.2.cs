@@ -169,18 +169,18 @@ namespace SCHEMA.ST4.Index.Core.Client {
       // Runs before the uninit below, so it still uses the initialised thread context when
       // available; the uninit runs even when the reload fails.
       try {
-      ICollection dataSet = client.ST4Session.Connection.GetObjectDataById(client.ST4Session.SecurityToken, 0, ids, fetchExpressionToken, EvaluationContext.CurrentContext.AspectSelector);
+        ICollection dataSet = client.ST4Session.Connection.GetObjectDataById(client.ST4Session.SecurityToken, 0, ids, fetchExpressionToken, EvaluationContext.CurrentContext.AspectSelector);
 
-      foreach (Data actData in dataSet)
-        version0ObjectCache.Add(actData.Id, actData);
+        foreach (Data actData in dataSet)
+          version0ObjectCache.Add(actData.Id, actData);
       }
       finally {
-      try {
-        if (ind) client.ST4Session.UninitThread();
-      }
-      catch (Exception e) {
-        Log.Debug(GetType(), "uninit thread in invalidate", e);
-      }
+        try {
+          if (ind) client.ST4Session.UninitThread();
+        }
+        catch (Exception e) {
+          Log.Debug(GetType(), "uninit thread in invalidate", e);
+        }
       }
     }
 
