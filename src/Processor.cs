@@ -462,7 +462,8 @@ namespace SCHEMA.ST4.Index.Core
             if (node != null)
             {
                 NodeDescriptor nodeDescriptor = this.descriptors[node.Id];
-                if (nodeDescriptor != null)
+                // A descriptor that the node cache reloads from the index already has the new position.
+                if (nodeDescriptor != null && nodeDescriptor.Description.StartsWith(oldNodeDescription, StringComparison.Ordinal))
                 {
                     nodeDescriptor.Description = newNodeDescription + nodeDescriptor.Description.Substring(oldNodeDescription.Length);
                     nodeDescriptor.LinkPathDescription = newLinkDescription + nodeDescriptor.LinkPathDescription.Substring(oldLinkDescription.Length);

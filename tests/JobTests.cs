@@ -387,6 +387,17 @@ namespace SCHEMA.ST4.Index.Tests
             client.Dispose();
         }
 
+        public static void MoveThenAddAChildWithNodeCache()
+        {
+            IndexClient client = serve();
+            string moved = DatabaseTests.Classes + DatabaseTests.Version1 + "<version number='2' time='2026-12-02T10:00:00Z' initiator='editor'><link id='200' source='102'/></version>";
+            publish(moved);
+            client.Add(client.Processor.LastIndexedVerson);
+            publish(moved + "<version number='3' time='2026-12-03T10:00:00Z' initiator='editor'><node id='105'/><link id='250' class='1' source='103' target='105' parent='true'/></version>");
+            client.Add(client.Processor.LastIndexedVerson);
+            client.Dispose();
+        }
+
         [Fact]
         public void NodeCacheLoadsDescriptorsFromTheIndexToPlaceNewChildren()
         {
@@ -403,6 +414,13 @@ namespace SCHEMA.ST4.Index.Tests
                 Assert.Equal(new[] { "100|3", "103|1" }, scenario.Query("select id, childcount from node where id in (100, 103) order by id"));
                 Assert.Equal(new[] { "105|AAAABAAABAAABAAA|BAAABAAABAAA|t", "106|AAAADAAA|BAAA|t" },
                     scenario.Query("select id, treeposition, linkpath, nodetype from node where id > 104 order by id"));
+            }
+            using (Scenario scenario = new Scenario(DatabaseTests.Classes + DatabaseTests.Version1, Support + "<cache node='100'/>"))
+            {
+                scenario.Run(DatabaseTests.CreateAndBuild);
+                scenario.Run(MoveThenAddAChildWithNodeCache);
+                Assert.Equal(new[] { "103|AAAACAAACAAABAAA|BAAABAAABAAA", "105|AAAACAAACAAABAAABAAA|BAAABAAABAAABAAA" },
+                    scenario.Query("select id, treeposition, linkpath from node where id in (103, 105) order by id"));
             }
         }
 
@@ -431,6 +449,11 @@ namespace SCHEMA.ST4.Index.Tests
                 Assert.Equal("Introduction/Introduction", result["served"]);
                 Assert.Equal("Changed", result["invalidated"]);
                 Assert.Equal(new[] { "301|2|Changed" }, scenario.Query("select id, modified, value from vp_string where id = 301"));
+            }
+            using (Scenario scenario = new Scenario(DatabaseTests.Classes + DatabaseTests.Version1, Support.Replace("<indexingParameters ", "<indexingParameters onlyPlugins='true' ")))
+            {
+                scenario.Run(DatabaseTests.CreateAndBuild);
+                Assert.Equal("Changed", scenario.Run(ReadThroughTheCacheAndPoll)["invalidated"]);
             }
         }
 

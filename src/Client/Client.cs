@@ -415,12 +415,14 @@ namespace SCHEMA.ST4.Index.Core.Client
                     try
                     {
                         // With OnlyPlugins set, the queue is bypassed and only the custom plugins
-                        // see the changes.
+                        // see the changes; the object cache is still invalidated for them.
                         if (!processor.ItemsInformation.OnlyPlugins)
                         {
                             this.addIdsToQueue(difference);
                             Log.Info("Time for standard initialisation in ms: " + (TimeSpan.FromTicks(DateTime.UtcNow.Ticks - before)).TotalMilliseconds);
                         }
+                        else if (myCache != null)
+                            myCache.Invalidate(difference);
 
                         if (processor.ItemsInformation.CustomPlugins != null)
                         {
