@@ -464,11 +464,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			object value,
 			bool writeCData)
 		{
-			// The dataValue id comes from node and class, so DeleteNodeValue can rebuild it: the
-			// node fills the upper 32 bits and the class the lower ones. For example node 12,
-			// class 5 gives -51539607557. Pairs stay apart while the node is below 2^31 and the
-			// class below 2^32; larger values overflow or share bits.
-			long dataValueId = -((Math.Abs(node) << 32) | Math.Abs(dataClass));
+			long dataValueId = nodeValueId(node, dataClass);
 
 			// Each value is written as its own node, dataValue and valuePrimitive triple. The
 			// valuePrimitive reuses the dataValue id, and a null value leaves the dataValue empty.
@@ -487,6 +483,17 @@ namespace SCHEMA.ST4.Index.Core.Custom
 		}
 
 		/// <summary>
+		/// The dataValue id of a node value, which comes from node and class, so DeleteNodeValue
+		/// rebuilds the id that addNodeValue wrote: the node fills the upper 32 bits and the class
+		/// the lower ones. For example node 12, class 5 gives -51539607557. Pairs stay apart while
+		/// the node is below 2^31 and the class below 2^32; larger values overflow or share bits.
+		/// </summary>
+		private static long nodeValueId(long node, long dataClass)
+		{
+			return -((Math.Abs(node) << 32) | Math.Abs(dataClass));
+		}
+
+		/// <summary>
 		/// Adds a new deleteNodeValue record to the script
 		/// </summary>
 		/// <param name="node">Node the NodeValue is associated to</param>
@@ -495,9 +502,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			long node,
 			long dataClass)
 		{
-			// This must match the formula in addNodeValue, or the delete records point at ids that
-			// were never written.
-			long dataValueId = -((Math.Abs(node) << 32) | Math.Abs(dataClass));
+			long dataValueId = nodeValueId(node, dataClass);
 
 			// DataValue delete record
 			XmlWriter.WriteStartElement("deleteDataValue");
