@@ -1,313 +1,234 @@
 using System;
-using System.Collections;
-using Siemens.Automation.ST4.Commons.Logging;
 using SCHEMA.ST4.Core;
-using SCHEMA.ST4.Index.Core.Items;
-using ProjectExceptions = SCHEMA.ST4.Index.Core.ProjectExceptions;
+using System.Collections;
+using SCHEMA.ST4.Core.Exceptions;
+
+using SCHEMA.ST4.Index.Core;
+using Siemens.Automation.ST4.Commons.Logging;
+using SCHEMA.ST4.Index.Core.ProjectExceptions;
+
+
+
 
 namespace SCHEMA.ST4.Index.Core
 {
-
 	/// <summary>
-	/// NodeCoder impolementeted cache for NodeDescripsions
+	/// Holds node descriptors by id and keeps the highest root number seen so that NextRoot can
+	/// continue from it.
 	/// </summary>
-  public class CostLimitedNodeDescriptors : NodeCoder, INodeDescriptors
+	public class NodeDescriptors: NodeCoder, INodeDescriptors
 	{
-    #region Private fields
+		#region fields
+		private Id2ObjectHashtable descriptors;
+		#endregion
+		
+		private NodeDescriptionDeleted	descriptorDeleted;
+		/// <summary>
+		/// Event wird ausgelöst, wenn eine Node entfernt wird.
+		/// </summary>
+		public NodeDescriptionDeleted DescriptorDeleted
+		{
+			get{return descriptorDeleted;}
+			set{descriptorDeleted=value;}
+		}
 
-    /// <summary>
-    /// The cost-limited cache can drop descriptors; lookups that miss reload them from nodeItem.
-    /// </summary>
-    private Id2ObjectCostLimitedCache descriptors;
-    private INodeItem nodeItem;
+		#region methods
+		public void Add(Id id,NodeDescriptor descriptor)
+		{
+			if(id.GetValue()<0 || descriptor == null)
+			{
+				IndexCoreAssertion exception=new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0062);
+				Logger.Log(GetType(),exception);
+				throw exception;
+			}
+				
+			// Descriptions must be a whole number of CharsLength-wide codes.
+			if(descriptor.Description.Length%CharsLength!=0)
+			{
+				IndexCoreAssertion exception=new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0063);
+				Logger.Log(GetType(),exception);
+				throw exception;
+			}
+			
+			// Tracks the largest root code already loaded. NextRoot returns the number after it,
+			// so the first call after loading root 5 returns 6.
+			if(descriptor.IsRootNode && StringToInt(descriptor.Description)>=rootNodesCount)
+				rootNodesCount=StringToInt(descriptor.Description)+1;
 
-    //counter for setting node code
-    private int rootNodesCount = 0;
+			// throws exception if Id already exists
+			try
+			{
+				// A duplicate id is only logged; the descriptor already stored is kept, and
+				// rootNodesCount may already have been raised.
+				descriptors.Add(id, descriptor);
+			} 
+			catch 
+			{
+				SCHEMA.Commons.Logging.Log.Warn("Node with id {0} is ambig" ,id);
+			}
+		}
 
-    private NodeDescriptionDeleted descriptorDeleted;
+		public NodeDescriptor Add(Id nodeId,string dataBaseDescription,string linkClassdescription,int childCount)
+		{
+			if(dataBaseDescription==null)
+			{
+				IndexCoreAssertion exception=new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0064);
+				Logger.Log(GetType(),exception);
+				throw exception;
+			}
 
-    /// <summary>
-    /// Delegate for deleted itens
-    /// </summary>
-    public NodeDescriptionDeleted DescriptorDeleted
-    {
-      get { return descriptorDeleted;}
-      set { descriptorDeleted = value; }
-    }
+			// A link path shorter than one four-character code is treated as none, which makes the
+			// node a root. A null link path throws here.
+			if(linkClassdescription.Length<4)
+				linkClassdescription=null;
 
-    #endregion
 
-    #region Public interface
+			NodeDescriptor nd=new NodeDescriptor(dataBaseDescription,linkClassdescription,childCount);
+			Add(nodeId,nd);
+			return nd;
+		}
 
-    /// <summary>
-    /// Description for construct CostLimitedNodeDescriptors
-    /// </summary>
-    /// <param name="cacheSize">size</param>
-    /// <param name="information">ItemsInformation</param>
-    public CostLimitedNodeDescriptors(uint cacheSize, ItemsInformation information)
-      : base(information.NodeCodeStringLength)
-    {
-      if (information == null)
-      {
-        ProjectExceptions.IndexCoreAssertion ie =
-          new ProjectExceptions.IndexCoreAssertion(ProjectExceptions.IndexCoreAssertion.Keys.ICAS0027);
-        Logger.Log(this.GetType(), ie);
-        throw ie;
-      }
-      descriptors = new Id2ObjectCostLimitedCache(cacheSize);
-      nodeItem = information.NodeItem;
-    }
+		private int rootNodesCount =0;
+		public int NextRoot
+		{
+			get
+			{
+				return rootNodesCount++;
+			}
+		}
 
-    /// <summary>
-    /// Adding of NodeDescriptor via pair of Id,NodeDescriptor
-    /// </summary>
-    /// <param name="id">Id for node</param>
-    /// <param name="descriptor">NodeDescriptor for node</param>
-    public void Add(Id id, NodeDescriptor descriptor)
-    {
-      if (id.GetValue()<0 || descriptor == null)
-      {
-        ProjectExceptions.IndexCoreAssertion ie =
-          new ProjectExceptions.IndexCoreAssertion(ProjectExceptions.IndexCoreAssertion.Keys.ICAS0023);
-        Logger.Log(this.GetType(), ie);
-        throw ie;
-      }
+		/// <summary>
+		/// Raises DescriptorDeleted only when something was actually removed.
+		/// </summary>
+		public bool Remove(SCHEMA.ST4.Core.Node node)
+		{
+			if(node==null)
+			{
+				IndexCoreAssertion exception=new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0065);
+				Logger.Log(GetType(),exception);
+				throw exception;
+			}
 
-      // A root descriptor's description is decoded as a node code, and the highest value seen
-      // moves the counter for new root codes; NextRoot then hands out the value after it.
-      if (descriptor.IsRootNode && StringToInt(descriptor.Description) >= rootNodesCount)
-        rootNodesCount = StringToInt(descriptor.Description) + 1;
-      // A failing Add is logged as an ambiguous id and swallowed, so the descriptor already cached
-      // stays.
-      try
-      {
-        descriptors.Add(id, descriptor);
-      }//may be one is exists
-      catch
-      {
-        SCHEMA.Commons.Logging.Log.Warn("Node with id {0} is ambig", id);
-      }
-    }
+			if(descriptors.Contains(node.Id))
+			{
+				descriptors.Remove(node.Id);
+				if(descriptorDeleted!=null)
+					descriptorDeleted(node.Id.GetValue());
 
-    /// <summary>
-    /// Overloaded version of public member Add
-    /// </summary>
-    /// <param name="nodeId">Id of node</param>
-    /// <param name="dataBaseDescription">Node name</param>
-    /// <param name="linkClassdescription">Parent link name</param>
-    /// <param name="childCount">Number of children if 0 than unknown</param>
-    /// <returns>NodeDescriptor</returns>
-    public NodeDescriptor Add(Id nodeId, string dataBaseDescription, string linkClassdescription, int childCount)
-    {
-      if (dataBaseDescription == null)
-      {
-          ProjectExceptions.IndexCoreAssertion ie =
-              new ProjectExceptions.IndexCoreAssertion(ProjectExceptions.IndexCoreAssertion.Keys.ICAS0024);
-          Logger.Log(this.GetType(), ie);
-          throw ie;
-      }
+				return true;
+			}
+			return false;
+		}
 
-      // Link names shorter than 3 characters are stored as null; a null linkClassdescription
-      // throws here.
-      if (linkClassdescription.Length < 3) linkClassdescription = null;
-      NodeDescriptor descriptor = new NodeDescriptor(dataBaseDescription, linkClassdescription, childCount);
-      this.Add(nodeId, descriptor);
+		public bool Remove(SCHEMA.ST4.Core.StObject.Data node)
+		{
+			if(node==null)
+			{
+				IndexCoreAssertion exception=new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0065);
+				Logger.Log(GetType(),exception);
+				throw exception;
+			}
 
-      return descriptor;
-    }
+			if(descriptors.Contains(node.Id))
+			{
+				descriptors.Remove(node.Id);
 
-    /// <summary>
-    /// Getting new root node Id
-    /// </summary>
-    public int NextRoot { get { return rootNodesCount++; } }
+				if(descriptorDeleted!=null)
+					descriptorDeleted(node.Id.GetValue());
 
-    /// <summary>
-    /// Remove all descriptions from cache
-    /// </summary>
-    /// <param name="node">Node</param>
-    /// <returns>True if all is OK</returns>
-    public bool Remove(Node node)
-    {
-        if (node == null)
-        {
-            ProjectExceptions.IndexCoreAssertion ie =
-              new ProjectExceptions.IndexCoreAssertion(ProjectExceptions.IndexCoreAssertion.Keys.ICAS0025);
-            Logger.Log(this.GetType(), ie);
-            throw ie;
-        }
+				return true;
+			}
+			return false;
+		}
 
-        if (descriptors.Contains(node.Id))
-        {
-          descriptors.Remove(node.Id);
-          
-          // Subscribers are told only when a cached descriptor was actually removed.
-          if (DescriptorDeleted!= null) DescriptorDeleted(node.Id.GetValue());
-          
-          return true;
-        }
-        else
-          return false;
-    }
+		/// <summary>
+		/// Raises DescriptorDeleted even when the id was not present.
+		/// </summary>
+		public void Remove(Id nodeId)
+		{
+			descriptors.Remove(nodeId);
+			if(descriptorDeleted!=null)
+				descriptorDeleted(nodeId.GetValue());
+		}
 
-    /// <summary>
-    /// Remove all descriptors from cache
-    /// </summary>
-    /// <param name="node">StObject.Data</param>
-    /// <returns>True if all is OK</returns>
-    public bool Remove(StObject.Data node)
-    {
-      if (node == null)
-      {
-        ProjectExceptions.IndexCoreAssertion ie =
-          new ProjectExceptions.IndexCoreAssertion(ProjectExceptions.IndexCoreAssertion.Keys.ICAS0026);
-        Logger.Log(this.GetType(), ie);
-        throw ie;
-      }
+		public bool Contains(Id id)
+		{
+			return descriptors.Contains(id);
+		}
 
-      if (descriptors.Contains(node.Id))
-      {
-        descriptors.Remove(node.Id);
+		#endregion
 
-        if (DescriptorDeleted != null) DescriptorDeleted(node.Id.GetValue());
+		#region constructors
+		public NodeDescriptors(int nodeDescriptorLength):base(nodeDescriptorLength)
+		{
+			this.descriptors=new Id2ObjectHashtable();
+		}
+		#endregion
 
-        return true;
-      }
-      else
-        return false;
-    }
+		#region properties
+		public NodeDescriptor this[Id id]
+		{
+			get{return (NodeDescriptor)descriptors.Get(id);}
 
-    ///<summary>
-    /// removes node description for associated with node
-    /// </summary>
-    public void Remove(Id nodeId)
-    {
-      descriptors.Remove(nodeId);
+		}
 
-      // Unlike the other Remove overloads, this one raises DescriptorDeleted even when nothing was
-      // cached.
-      if (DescriptorDeleted != null) DescriptorDeleted(nodeId.GetValue());
-    }
+		public NodeDescriptor this[Node node]
+		{
+			get
+			{
+				if(node==null)
+				{
+					IndexCoreAssertion exception=new IndexCoreAssertion(IndexCoreAssertion.Keys.ICAS0066);
+					Logger.Log(GetType(),exception);
+					throw exception;
+				}
+				return this[node.Id];
+			}
+		}
 
-    /// <summary>
-    /// Description for method Contains
-    /// </summary>
-    /// <param name="id">Id</param>
-    /// <returns></returns>
-    public bool Contains(Id id)
-    {
-      // A cache miss triggers a database load, which also puts the loaded descriptor into the
-      // cache.
-      return descriptors.Contains(id) || this.loadDescriptor(id) != null;
-    }
+		public void CopyTo(Array array,int index)
+		{
+		}
 
-    /// <summary>
-    /// Description for property NodeDesciptor 
-    /// </summary>
-    /// <param name="id">Id</param>
-    /// <returns>NodeDescriptor</returns>
-    public NodeDescriptor this[Id id]
-    {
-      get
-      {
-        NodeDescriptor temp = (NodeDescriptor)descriptors.Get(id);
-        if (temp == null)
-          temp = this.loadDescriptor(id);
-        return temp;
-      }
-    }
+		public bool IsSynchronized
+		{
+			get
+			{return false;}
+		}
 
-    /// <summary>
-    /// Gets node descriptor of the node
-    /// </summary>
-    /// <param name="node">Node</param>
-    /// <returns>NodeDescriptor</returns>
-    public NodeDescriptor this[Node node]
-    {
-      get
-      {
-        if (node == null)
-        {
-          ProjectExceptions.IndexCoreAssertion ie =
-            new ProjectExceptions.IndexCoreAssertion(ProjectExceptions.IndexCoreAssertion.Keys.ICAS0028);
-          Logger.Log(this.GetType(), ie);
-          throw ie;
-        }
-        return this[node.Id];
-      }
-    }
-    #endregion
+		public int Count
+		{
+			get{return descriptors.Count;}
+		}
 
-    #region NotSupported members
+		public object SyncRoot
+		{
+			get
+			{return null;}
+		}
 
-    /// <summary>
-    /// Description for method CopyTo
-    /// </summary>
-    /// <param name="array">Array</param>
-    /// <param name="index">Index</param>
-    public void CopyTo(Array array, int index)
-    {
-    }
+		#endregion
 
-    /// <summary>
-    /// Description for property IsSynchronized
-    /// </summary>
-    /// <returns>bool</returns>
-    public bool IsSynchronized
-    {
-      get { return false;}
-    }
+		#region IEnumerable Members
 
-    /// <summary>
-    /// Description for property Count
-    /// </summary>
-    /// <returns>Count</returns>
-    public int Count
-    {
-      // Counts only cached descriptors, not every descriptor in the database.
-      get { return descriptors.Count; }
-    }
+		public IEnumerator GetEnumerator()
+		{
+			return descriptors.Values.GetEnumerator();
+		}
 
-    /// <summary>
-    /// Description for property SyncRoot
-    /// </summary>
-    /// <returns>SyncRoot</returns>
-    public object SyncRoot
-    {
-      get { return null; }
-    }
+		#endregion
 
-    /// <summary>
-    /// Description for method GetEnumerator
-    /// </summary>
-    /// <returns>IEnumerator</returns>
-    public IEnumerator GetEnumerator()
-    {
-      return descriptors.GetEnumerator();
-    }
-    #endregion
+		#region INodeDescriptors Members
 
-    #region Internal methods
+		public bool IsIncremental
+		{
+			get
+			{
+				return false;
+			}
+		}
 
-    /// <summary>
-    /// Load node descrition from database.
-    /// </summary>
-    /// <param name="id">Id of node.</param>
-    /// <returns>NodeDescription.</returns>
-    private NodeDescriptor loadDescriptor(Id id)
-    {
-      NodeDescriptor ret = null;
-      // A loaded descriptor goes through Add, so a root descriptor can also move the root counter.
-      ret = nodeItem.LoadDescriptor(id.GetValue());
-      if (ret != null)
-        this.Add(id, ret);
-      return ret;
-    }
-    #endregion
+		#endregion
 
-    /// <summary>
-    /// Description for property IsIncremental
-    /// </summary>
-    /// <value>Always true</value>
-    public bool IsIncremental { get { return true; } }
-  }
+	}
 }
