@@ -427,7 +427,7 @@ namespace SCHEMA.ST4.Index.Core {
 
 IEnumerator<Data> IEnumerable<Data>.GetEnumerator()
 {
-    return (IEnumerator<Data>)new Enumerator(this.table, firstSlotIndex);
+    return new Enumerator(this.table, firstSlotIndex);
 }		
 
 /// <summary>

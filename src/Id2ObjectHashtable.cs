@@ -122,7 +122,7 @@ namespace SCHEMA.ST4.Index.Core
 			uint length = (uint)table.Length;
 			int hash = id.GetHashCode();
 			uint _hash = (uint)hash;
-			uint _id = 1 + (((_hash >> OA_SHIFT) + 1) % (length - OA_LENGTH));
+			uint _step = 1 + (((_hash >> OA_SHIFT) + 1) % (length - OA_LENGTH));
 			for (int i = 0; i < length; i++)
 			{
 				uint pos = _hash % length;
@@ -135,7 +135,7 @@ namespace SCHEMA.ST4.Index.Core
 					return (int)pos;
 				if ((key & Id2ObjectHashtable.CHAIN_MARKER) == 0) 
 					return -1;
-				_hash += _id;
+				_hash += _step;
 			}
 			return -1;
 		}
@@ -145,7 +145,7 @@ namespace SCHEMA.ST4.Index.Core
 			uint length = (uint)table.Length;
 			int hash = id.GetHashCode();
 			uint _hash = (uint)hash;
-			uint _id = 1 + (((_hash >> OA_SHIFT) + 1) % (length - OA_LENGTH));
+			uint _step = 1 + (((_hash >> OA_SHIFT) + 1) % (length - OA_LENGTH));
 			for (int i = 0; i < length; i++)
 			{
 				uint pos = _hash % length;
@@ -158,7 +158,7 @@ namespace SCHEMA.ST4.Index.Core
 					return val;
 				if ((key & CHAIN_MARKER) == 0) 
 					return null;
-				_hash += _id;
+				_hash += _step;
 			}
 			return null;
 		}
@@ -176,7 +176,7 @@ namespace SCHEMA.ST4.Index.Core
 					long id = table[i].Key & KEY_MASK;
 					int hash = id.GetHashCode();
 					uint _hash = (uint)hash;
-					uint _id = 1 + (((_hash >> OA_SHIFT) + 1) % (newSize - OA_LENGTH));
+					uint _step = 1 + (((_hash >> OA_SHIFT) + 1) % (newSize - OA_LENGTH));
 
 					while (true)
 					{
@@ -189,7 +189,7 @@ namespace SCHEMA.ST4.Index.Core
 						}
 						else 
 							newTable[pos].Key |= CHAIN_MARKER;
-						_hash += _id;
+						_hash += _step;
 					}
 				}
 			}			
@@ -212,7 +212,7 @@ namespace SCHEMA.ST4.Index.Core
 
 			int hash = id.GetHashCode();
 			uint _hash = (uint)hash;
-			uint _id = 1 + (((_hash >> OA_SHIFT) + 1) % (length - OA_LENGTH));
+			uint _step = 1 + (((_hash >> OA_SHIFT) + 1) % (length - OA_LENGTH));
 			int first_free = -1;
 			for (int i = 0; i < length; i++)
 			{
@@ -237,7 +237,7 @@ namespace SCHEMA.ST4.Index.Core
 				}
 				if (first_free == -1)
 					table[pos].Key |= CHAIN_MARKER;
-				_hash += _id;
+				_hash += _step;
 			}
 			if (first_free == -1 || (table[first_free].Key & KEY_MASK) != 0)
 			{

@@ -359,9 +359,8 @@ namespace SCHEMA.ST4.Index.Core {
       this.VersionItem = ItemsFactory.CreateVersionItem(this); // no need to add version to table collection
 
       // write custom scripting
-      ArrayList cspc = new ArrayList();
-      foreach (object tn in node.SelectNodes(CustomPluginsXPath)) {
-        XmlNode internalNode = (XmlNode)tn;
+      ArrayList customPluginList = new ArrayList();
+      foreach (XmlNode internalNode in node.SelectNodes(CustomPluginsXPath)) {
         // Both the assembly and class attributes are required for each custom indexing plugin.
         // Either one missing stops configuration with IS1525.
         if(internalNode.Attributes[AssemblyAttributeName] == null || internalNode.Attributes[ClassAttributeName] == null) throw new ConfigurationException("IS1525");
@@ -370,7 +369,7 @@ namespace SCHEMA.ST4.Index.Core {
           itemToProcessType = assembly.GetType(internalNode.Attributes[ClassAttributeName].Value, true, true);
           // The false argument means only a public parameterless constructor is accepted. A type
           // that is not ICustomIndexing fails the cast and ends up as IS1526.
-          cspc.Add((ICustomIndexing)Activator.CreateInstance(itemToProcessType, false));
+          customPluginList.Add((ICustomIndexing)Activator.CreateInstance(itemToProcessType, false));
         } catch (Exception ex) {
           Log.Error(this.GetType(), GetRowMessage("errcreatingcustomscript", internalNode.Attributes[AssemblyAttributeName].Value, internalNode.Attributes[ClassAttributeName].Value), ex);
           throw new ConfigurationException("IS1526", ex.Message);
@@ -378,15 +377,14 @@ namespace SCHEMA.ST4.Index.Core {
       }
       // When no custom plugins are configured, CustomPlugins stays null rather than becoming an
       // empty array.
-      if(cspc.Count > 0) {
-        Array sciu = Array.CreateInstance(typeof(ICustomIndexing), cspc.Count);
-        Array.Copy(cspc.ToArray(), sciu, cspc.Count);
-        CustomPlugins = (ICustomIndexing[])sciu;
+      if(customPluginList.Count > 0) {
+        Array customPluginArray = Array.CreateInstance(typeof(ICustomIndexing), customPluginList.Count);
+        Array.Copy(customPluginList.ToArray(), customPluginArray, customPluginList.Count);
+        CustomPlugins = (ICustomIndexing[])customPluginArray;
       }
       // create init tool plugins
-      ArrayList itpr = new ArrayList();
-      foreach (object tn in node.SelectNodes(InitToolPluginsXPath)) {
-        XmlNode internalNode = (XmlNode)tn;
+      ArrayList initToolPluginList = new ArrayList();
+      foreach (XmlNode internalNode in node.SelectNodes(InitToolPluginsXPath)) {
         // Init tool plugins also need parameterName and parameterShortcut, which are passed to
         // their constructors.
         if(internalNode.Attributes[AssemblyAttributeName] == null || internalNode.Attributes[ClassAttributeName] == null 
@@ -397,10 +395,10 @@ namespace SCHEMA.ST4.Index.Core {
           // BaseCommandEntry types are checked first and receive this object as an extra first
           // argument. Other CommandEntry subclasses get only the name and shortcut.
           if(itemToProcessType.IsSubclassOf(typeof(BaseCommandEntry))) {
-            itpr.Add((CommandEntry)Activator.CreateInstance(itemToProcessType, new object [] { this, internalNode.Attributes["parameterName"].Value, internalNode.Attributes["parameterShortcut"].Value }));
+            initToolPluginList.Add((CommandEntry)Activator.CreateInstance(itemToProcessType, new object [] { this, internalNode.Attributes["parameterName"].Value, internalNode.Attributes["parameterShortcut"].Value }));
           } else {
             if(itemToProcessType.IsSubclassOf(typeof(CommandEntry))) {
-              itpr.Add((CommandEntry)Activator.CreateInstance(itemToProcessType, new object [] { internalNode.Attributes["parameterName"].Value, internalNode.Attributes["parameterShortcut"].Value }));
+              initToolPluginList.Add((CommandEntry)Activator.CreateInstance(itemToProcessType, new object [] { internalNode.Attributes["parameterName"].Value, internalNode.Attributes["parameterShortcut"].Value }));
             } else {
               // A type of neither kind is logged and skipped, and configuration continues.
               Log.Error(this.GetType(), "Type {0} from assembly {1} is not subclass of BaseCommandEntry", internalNode.Attributes[ClassAttributeName].Value, internalNode.Attributes[AssemblyAttributeName].Value);
@@ -412,7 +410,7 @@ namespace SCHEMA.ST4.Index.Core {
         }
       }
       // With no valid entries, InitToolPlugins stays null.
-      if(itpr.Count > 0) InitToolPlugins = (CommandEntry[])itpr.ToArray(typeof(CommandEntry));
+      if(initToolPluginList.Count > 0) InitToolPlugins = (CommandEntry[])initToolPluginList.ToArray(typeof(CommandEntry));
       // write searching scripting
       foreach (XmlNode internalNode in node.SelectNodes(SearchingPluginsXPath)) {
         // The table is created on the first searching node, so it stays null when none are

@@ -57,7 +57,7 @@ namespace SCHEMA.ST4.Index.Core
 		public int Add(long linkClass,int insertedCount)
 		{
 			if(!links.ContainsKey(linkClass))
-				links.Add(linkClass,(int)0);
+				links.Add(linkClass,0);
 
 
 			int count=(int)links[linkClass];

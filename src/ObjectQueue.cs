@@ -26,24 +26,24 @@ namespace SCHEMA.ST4.Index.Core
         public abstract int Count { get; }
         public ChangeThreadState InitializeCurrentThread;
         public ChangeThreadState DeInitializeCurrentThread;
-        private ProcessThreadQueueObject iQueue;
+        private ProcessThreadQueueObject iNewObjectDelegate;
         public event ProcessThreadQueueObject NewObjectInQueue
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                iQueue += value;
+                iNewObjectDelegate += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                iQueue -= value;
+                iNewObjectDelegate -= value;
             }
         }
         public ChangeThreadState QueueIsEmpty;
         protected void newObjectInQueue(object obj, int count)
         {
-            ProcessThreadQueueObject handler = this.iQueue;
+            ProcessThreadQueueObject handler = this.iNewObjectDelegate;
             if (obj is Id)
                 if (handler != null)
                     handler((Id)obj, count);

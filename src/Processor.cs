@@ -177,7 +177,7 @@ namespace SCHEMA.ST4.Index.Core
                 readCount = this.ItemsInformation.LinkClassItem.Load(this.linkClassDescriptors);
                 end = DateTime.Now;
                 Logging.Log.Info(information.GetRowMessage("endloadlinkclasses", readCount, end, end - start));
-                nodeNr = (uint)descriptors.Count;
+                nodeNr = descriptors.Count;
                 this.isLoaded = true;
             }
         }
@@ -331,11 +331,11 @@ namespace SCHEMA.ST4.Index.Core
                     DataValueUsers user = (DataValueUsers)obj;
                     // The reflected Owner property is cached per concrete type name, so
                     // GetProperty runs only once for each DataValueUsers type.
-                    System.Reflection.PropertyInfo propertyInfo = (System.Reflection.PropertyInfo)getOwnerForDataValueUsers[((DataValueUsers)user).GetType().ToString()];
+                    System.Reflection.PropertyInfo propertyInfo = (System.Reflection.PropertyInfo)getOwnerForDataValueUsers[user.GetType().ToString()];
                     if (propertyInfo == null)
                     {
                         propertyInfo = user.GetType().GetProperty("Owner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                        getOwnerForDataValueUsers.Add(((DataValueUsers)user).GetType().ToString(), propertyInfo);
+                        getOwnerForDataValueUsers.Add(user.GetType().ToString(), propertyInfo);
                     }
                     if (propertyInfo != null)
                     {
@@ -409,9 +409,8 @@ namespace SCHEMA.ST4.Index.Core
             start = DateTime.UtcNow.Ticks;
             insertStatemensts.AddRange(this.ItemsInformation.NodeItem.GetInsertStatments());
             insertStatemensts.AddRange(this.ItemsInformation.DefaultItem.GetInsertStatments());
-            foreach (object o in this.ItemsInformation.DataItems)
+            foreach (Items.IDataItem item in this.ItemsInformation.DataItems)
             {
-                Items.IDataItem item = (Items.IDataItem)o;
                 insertStatemensts.AddRange(item.GetInsertStatments());
             }
             if (insertStatemensts != null) this.ItemsInformation.DefaultItem.InsertIntoDb(insertStatemensts);
@@ -424,9 +423,8 @@ namespace SCHEMA.ST4.Index.Core
                 foreach (ST4.Core.Link l in LostLinks) addLink(l);
                 insertStatemensts.AddRange(this.ItemsInformation.NodeItem.GetInsertStatments());
                 insertStatemensts.AddRange(this.ItemsInformation.DefaultItem.GetInsertStatments());
-                foreach (Object o in this.ItemsInformation.DataItems)
+                foreach (Items.IDataItem item in this.ItemsInformation.DataItems)
                 {
-                    Items.IDataItem item = (Items.IDataItem)o;
                     insertStatemensts.AddRange(item.GetInsertStatments());
                 }
                 if (insertStatemensts != null) this.ItemsInformation.DefaultItem.InsertIntoDb(insertStatemensts);
@@ -615,11 +613,11 @@ namespace SCHEMA.ST4.Index.Core
             string linkNumber = IntToString(sourceChildCount);
 
             information.NodeItem.UpdateChildCount(link.Source.Id.GetValue(), sourceChildCount);
-            int count2 = information.NodeItem.AddLink(link.Id.GetValue(), link.Source.Id.GetValue(), link.Target.Id.GetValue(), linkNumber, linkClassDescription, link.IsParentLink);
+            int insertedCount = information.NodeItem.AddLink(link.Id.GetValue(), link.Source.Id.GetValue(), link.Target.Id.GetValue(), linkNumber, linkClassDescription, link.IsParentLink);
             // A zero count from AddLink means no rows were stored for this link; it is kept in
             // LostLinks and retried after the bulk insert in insertInDb.
-            if ((count2 == 0) && !LostLinks.Contains(link)) LostLinks.Add(link);
-            int count = this.LinksStatistics.Add(link, count2);
+            if ((insertedCount == 0) && !LostLinks.Contains(link)) LostLinks.Add(link);
+            int count = this.LinksStatistics.Add(link, insertedCount);
             Logging.Log.Debug(GetType(), "Links of class {0} - {1} make {2} nodes large subtree.", link.Class.Name, link.Class.Id.GetValue(), count);
         }
 
