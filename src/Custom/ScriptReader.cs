@@ -277,15 +277,15 @@ namespace SCHEMA.ST4.Index.Core.Custom
 					// result is the stored modified stamp, and the value is only replaced when the
 					// script's stamp is newer. For example, stored 5 and script 7 updates, while
 					// stored 7 and script 5 keeps the stored value.
-					long modifLong = this.lastItem.ContainsValuePrimitive(idLong);
-					if(modifLong < 0)
+					long storedModifiedLong = this.lastItem.ContainsValuePrimitive(idLong);
+					if(storedModifiedLong < 0)
 					{
 						// Only a new primitive is linked to the current dataValue. An update
 						// leaves existing relations unchanged.
 						this.lastItem.SaveValuePrimitive(idLong, modifiedLong, createdLong, getValue(reader, idLong, modifiedLong), aspectLong);
 						this.lastItem.SaveDvVpRelation(idLong, this.lastDataValue, aspectLong);
 					}
-					else if(modifLong < modifiedLong)	
+					else if(storedModifiedLong < modifiedLong)	
 						this.lastItem.Update(idLong, modifiedLong, getValue(reader, idLong, modifiedLong));
 					Log.Debug(this.GetType(), "Saved ValuePrimitive {0} {1} {2}", idLong, modifiedLong, this.lastItem.DataType);
 				}
@@ -343,7 +343,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 							break;
 						case DataTypes.Binary:
 							byte[] buff = new byte[BufferSize];
-							long read = -1;
+							int read = -1;
 
 							MemoryStream m = new MemoryStream();
 
@@ -351,7 +351,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 							// bytes and returns 0 at the end. For example, 150 KB of decoded
 							// content arrives as 64 KB, 64 KB, 22 KB, then 0.
 							while(reader.Name == Data && (read = reader.ReadBase64(buff, 0, BufferSize)) > 0)
-								m.Write(buff, 0, (int)read);
+								m.Write(buff, 0, read);
 
 
 							m.Flush();
@@ -437,15 +437,15 @@ namespace SCHEMA.ST4.Index.Core.Custom
 				long dataClassId = long.Parse(dataClass);
             
 				// Hashtable returns null for an unknown key, which marks an unknown data class.
-				object tmpItem = this.dataClasses[dataClassId];
+				object mappedType = this.dataClasses[dataClassId];
 
-				if(tmpItem == null)
+				if(mappedType == null)
 				{
 					Log.Warn(this.GetType(), ST4Client.Processor.ItemsInformation.GetRowMessage("unknowndataclass", dataClassId, reader.LineNumber, reader.LinePosition));
 					return;
 				}
 
-				DataTypes dataType = (DataTypes)tmpItem;
+				DataTypes dataType = (DataTypes)mappedType;
 
 				// The last item with a matching data type wins if several share one type.
 				foreach (IDataItem item in this.ST4Client.Processor.ItemsInformation.DataItems)
@@ -831,7 +831,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			{
 				long sourceLong = long.Parse(source), 
 					targetLong = long.Parse(target),
-					idLink = long.Parse(linkClass);
+					linkClassLong = long.Parse(linkClass);
 
 				// Node descriptors are read lazily in the same way before looking up source and
 				// target.
@@ -865,7 +865,7 @@ namespace SCHEMA.ST4.Index.Core.Custom
 
 				// A link class id not present after loading yields null, and the link is skipped
 				// with a warning.
-				string name = this.ST4Client.Processor.LinkClassDescriptors[idLink];
+				string name = this.ST4Client.Processor.LinkClassDescriptors[linkClassLong];
 
 				if(name == null)
 				{

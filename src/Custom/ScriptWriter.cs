@@ -429,10 +429,10 @@ namespace SCHEMA.ST4.Index.Core.Custom
 			if(value != null)
 			{
 				byte[] buffer = new byte[BufferSize];
-				long read = 0;
+				int read = 0;
 				XmlWriter.WriteStartElement("data");
 				while((read = value.Read(buffer, 0, BufferSize)) > 0)
-					XmlWriter.WriteBase64(buffer, 0, (int)read);
+					XmlWriter.WriteBase64(buffer, 0, read);
 				XmlWriter.WriteEndElement();
 				newLine();
 			}

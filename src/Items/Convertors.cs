@@ -10,18 +10,18 @@ namespace SCHEMA.ST4.Index.Core.Items {
   /// Convertor for the leaf value primitives of type T; it converts a primitive to its value.
   /// </summary>
   internal class TypeConvertor<T> : BaseConvertor where T : ValuePrimitive {
-    private readonly Func<T, object> value;
+    private readonly Func<T, object> getValue;
     private readonly int dbType;
     private readonly int dbSize;
 
-    public TypeConvertor(Func<T, object> value, DbType dbType, int dbSize) {
-      this.value = value;
+    public TypeConvertor(Func<T, object> getValue, DbType dbType, int dbSize) {
+      this.getValue = getValue;
       this.dbType = (int)dbType;
       this.dbSize = dbSize;
     }
 
     public override object Convert(ValuePrimitive primitive) {
-      return value((T)primitive);
+      return getValue((T)primitive);
     }
 
     public override bool BelongToThisConvertor(ValuePrimitive primitive) {

@@ -15,7 +15,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     private readonly DataTypes dataType;
     private readonly ITypeConvert convertor;
     private readonly bool isDefault;
-    private readonly string values;
+    private readonly string tableName;
 
     // The data type of each stored value primitive, read from the tables of all data items.
     private static readonly string storedTypes = string.Join(" UNION ALL ", Array.ConvertAll((DataTypes[])Enum.GetValues(typeof(DataTypes)),
@@ -26,11 +26,11 @@ namespace SCHEMA.ST4.Index.Core.Items {
       this.dataType = dataType;
       this.convertor = convertor;
       this.isDefault = isDefault;
-      values = valuesTable(dataType);
-      table(values, "id INTEGER PRIMARY KEY, modified INTEGER NOT NULL, created INTEGER NOT NULL, aspect INTEGER NOT NULL DEFAULT 0, "
+      tableName = valuesTable(dataType);
+      table(tableName, "id INTEGER PRIMARY KEY, modified INTEGER NOT NULL, created INTEGER NOT NULL, aspect INTEGER NOT NULL DEFAULT 0, "
         + "value " + columnType());
       if (dataType != DataTypes.Binary && dataType != DataTypes.Text && dataType != DataTypes.Xml)
-        index(values + "_value", values, "value");
+        index(tableName + "_value", tableName, "value");
       if (isDefault) {
         table("dataclass", "id INTEGER PRIMARY KEY, name TEXT, datatype INTEGER NOT NULL, isnodevalue INTEGER NOT NULL");
         table("datavalue", "id INTEGER PRIMARY KEY, dataclass INTEGER NOT NULL, node INTEGER, link INTEGER, linkclass INTEGER");
@@ -84,7 +84,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     /// Stores the value primitive with its value (a Stream is stored as its bytes).
     /// </summary>
     public void SaveValuePrimitive(long id, long modified, long created, object data, long aspect) {
-      execute("INSERT OR REPLACE INTO " + values + " (id, modified, created, aspect, value) VALUES (@p0, @p1, @p2, @p3, @p4)",
+      execute("INSERT OR REPLACE INTO " + tableName + " (id, modified, created, aspect, value) VALUES (@p0, @p1, @p2, @p3, @p4)",
         id, modified, created, aspect, column(data));
     }
 
@@ -95,7 +95,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     public int DeleteValuePrimitive(long valuePrimitiveId) {
       if (valuePrimitiveId == 0) return 0;
       execute("DELETE FROM datavaluevp WHERE valueprimitive = @p0", valuePrimitiveId);
-      return execute("DELETE FROM " + values + " WHERE id = @p0", valuePrimitiveId);
+      return execute("DELETE FROM " + tableName + " WHERE id = @p0", valuePrimitiveId);
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     /// Replaces the value and the modified stamp of the value primitive.
     /// </summary>
     public void Update(long id, long modified, object data) {
-      execute("UPDATE " + values + " SET modified = @p1, value = @p2 WHERE id = @p0", id, modified, column(data));
+      execute("UPDATE " + tableName + " SET modified = @p1, value = @p2 WHERE id = @p0", id, modified, column(data));
     }
 
     /// <summary>
@@ -191,7 +191,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     /// The stored modified stamp of the value primitive, or -1 when it is not stored.
     /// </summary>
     public long ContainsValuePrimitive(long valuePriitiveId) {
-      object modified = scalar("SELECT modified FROM " + values + " WHERE id = @p0", valuePriitiveId);
+      object modified = scalar("SELECT modified FROM " + tableName + " WHERE id = @p0", valuePriitiveId);
       return modified == null ? -1 : Convert.ToInt64(modified);
     }
 

@@ -67,7 +67,7 @@ namespace SCHEMA.ST4.Index.Core.Items {
     /// <summary>
     /// This Method will update a DataClass in the database
     /// </summary>
-    /// <param name="dataClassId">Id of the DataClass2 which should get updated</param>
+    /// <param name="dataClassId">Id of the DataClass which should get updated</param>
     /// <param name="name">new Name of the DataClass</param>
     void UpdateDataClass(long dataClassId, string name);
 

@@ -177,15 +177,15 @@ namespace SCHEMA.ST4.Index.Core.ProjectExceptions {
       string keyValue = key.ToString();
       // Resources are looked up in the assembly of the runtime type, so a subclass in another
       // assembly must ship its own resource entries for these keys.
-      System.Reflection.Assembly ass = this.GetType().Assembly;
-      string message = ResourceService.GetExceptionResource(ass, keyValue, args);
+      System.Reflection.Assembly assembly = this.GetType().Assembly;
+      string message = ResourceService.GetExceptionResource(assembly, keyValue, args);
 
       this.Knowledge.Clear();
       // Sub-entries are addressed as "<key>|summary", "<key>|cause" and "<key>|solution", e.g.
       // "ICAS0079|cause"; they take no args, so placeholders in them stay unfilled.
-      this.Knowledge["summary"] = ResourceService.GetExceptionResource(ass, keyValue + "|summary");
-      this.Knowledge["cause"] = ResourceService.GetExceptionResource(ass, keyValue + "|cause");
-      this.Knowledge["solution"] = ResourceService.GetExceptionResource(ass, keyValue + "|solution");
+      this.Knowledge["summary"] = ResourceService.GetExceptionResource(assembly, keyValue + "|summary");
+      this.Knowledge["cause"] = ResourceService.GetExceptionResource(assembly, keyValue + "|cause");
+      this.Knowledge["solution"] = ResourceService.GetExceptionResource(assembly, keyValue + "|solution");
       
       Init(message, this.level);
     }

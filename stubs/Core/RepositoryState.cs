@@ -338,14 +338,14 @@ namespace SCHEMA.ST4.Core.Server
 			return value;
 		}
 
-		private long Reference(Record r, XmlElement e, string name, params string[] kinds)
+		private long Reference(Record r, XmlElement e, string name, params string[] allowedKinds)
 		{
 			long id;
 			try { id = XmlConvert.ToInt64(Require(r, e, name)); }
 			catch (Exception ex) when (ex is FormatException || ex is OverflowException) { throw Fail(e, name + " must be an id"); }
 			Record target;
-			if (!live.TryGetValue(id, out target) || !kinds.Contains(target.Kind))
-				throw Fail(e, name + " " + id + " is no live " + string.Join(" or ", kinds));
+			if (!live.TryGetValue(id, out target) || !allowedKinds.Contains(target.Kind))
+				throw Fail(e, name + " " + id + " is no live " + string.Join(" or ", allowedKinds));
 			r.Attributes[name] = XmlConvert.ToString(id);
 			return id;
 		}
